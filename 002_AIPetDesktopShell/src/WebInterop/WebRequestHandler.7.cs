@@ -1,0 +1,155 @@
+using AIPetDesktop.Domain;
+using AIPetDesktop.Domain.Config;
+using AIPetDesktop.Domain.Const;
+using AIPetDesktop.Domain.EventBus;
+using AIPetDesktop.Domain.Modules;
+using AIPetDesktop.Domain.Modules.WebInterop;
+using AIPetDesktop.Domain.Shared;
+using AIPetDesktop.Domain.Utility;
+using AIPetDesktop.Infrastructure;
+using AIPetDesktop.Infrastructure.IntelSdk;
+using AIPetDesktop.Infrastructure.ProcessManagement;
+using AIPetDesktop.Infrastructure.Utility;
+using AIPetDesktop.Infrastructure.Win32;
+using AIPetDesktop.Service;
+using AIPetDesktop.Service.Chat;
+using AIPetDesktop.Service.Game;
+using AIPetDesktop.Service.Models;
+using AIPetDesktop.Shell.ApplicationCapture;
+using AIPetDesktop.Shell.Controls;
+using AIPetDesktop.Shell.Controls.WebWindow;
+using AIPetDesktop.Shell.DragDrop;
+using AIPetDesktop.Shell.GlobalKeyboardHook;
+using AIPetDesktop.Shell.PetMarkup;
+using AIPetDesktop.Shell.PetWindowState;
+using AIPetDesktop.Shell.ProcessManage;
+using AIPetDesktop.Shell.SceneMarkup;
+using AIPetDesktop.Shell.Services.ProcessUtilities;
+using AIPetDesktop.Shell.Utility;
+using AIPetDesktop.Shell.WindowManagement;
+using Microsoft.Extensions.DependencyInjection;
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices.JavaScript;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using System.Web;
+using System.Windows;
+using static AIPetDesktop.Shell.Services.ProcessUtilities.Win32ProcessUtility;
+
+namespace AIPetDesktop.Shell.WebInterop
+{
+    public partial class WebRequestHandler
+    {
+        /// <summary>
+        /// 打开子窗体请求
+        /// </summary>
+        public async Task<string> OpenWindow(string data)
+        {
+            // Every failure in parsing or window handling, including a missing "data" or
+            // "windowId" node, is caught below and returned as a Result<bool>(false) carrying the
+            // exception text, never thrown to the page.
+            try
+            {
+                var node = JsonNode.Parse(data);
+                var wndType = node["data"]["windowId"].GetValue<int>();
+                //解析参数数据类型
+                var paramsNode = node["data"]["params"];
+                // Stays empty when there are no params, so TryCreateWindow always gets a non-null
+                // UrlParams string.
+                string urlParms = "";
+                if (paramsNode != null)
+                {
+                    urlParms = ConvertJsonToUrlParams(paramsNode) ?? "";
+                }
+                //打开的是音视频窗口
+                if (wndType == (int)WindowType.MultiMediaWindow)
+                {
+                    // Only the nested params.data node is forwarded here, so a multimedia request
+                    // without params fails in the catch below rather than in OpenMultiMediaWindow.
+                    return await OpenMultiMediaWindow(paramsNode["data"].ToString());
+                }
+                //打开的是合作方首页窗口
+                else if (wndType == (int)WindowType.ZenreViaActivity && AppContext.ProductType == ProductChannel.BridaZa)
+                {
+                    // When the user is not logged in, an empty url is published, and the home
+                    // window then gets no page path or query string.
+                    var url = UserState.IsLogin ? $"home/home?{urlParms}" : "";
+                    _event?.GetEvent<OpenHomeWindowEvent>().Publish(url);
+                    return JsonSerializer.Serialize(new Result<bool>(true));
+                }
+                //打开的是合作方活动窗口
+                else if (wndType == (int)WindowType.ZenreViaWindow)
+                {
+                    return await OpenActivityWindow(node["data"]?["url"]?.ToString());
+                }
+                //打开的是其它窗口
+                else
+                {
+                    //说明正是激活已存在的窗体
+                    var lastWnd = WindowManager.Instance.GetActiveWindow((WindowType)wndType);
+                    // An existing window of this type is only brought to front and told about the
+                    // new params; it is not recreated, so its current page and state stay as they
+                    // are.
+                    if (lastWnd != null)
+                    {
+                        lastWnd.BringToFront();
+                        var dispatcherService = AppContext.ServiceProvider?.GetRequiredService<IWebInterop>();
+                        if (dispatcherService == null)
+                            return JsonSerializer.Serialize(new Result<bool>(false, $"WebDispatcher is null"));
+
+                        var dic = new Dictionary<string, object>();
+                        dic["action"] = "activeWindow";
+                        dic["params"] = new Dictionary<string, object>
+                        {
+                            ["windowId"] = wndType,
+                            ["params"] = paramsNode
+                        };
+
+                        var notifyData = System.Text.Json.JsonSerializer.Serialize(dic);
+                        // The page in the already open window learns of the new params only
+                        // through this "active_window_event" notification.
+                        dispatcherService.Notify(wndType, "active_window_event", notifyData);
+
+
+                        return JsonSerializer.Serialize(new Result<bool>(true));
+                    }
+
+                    var config = WindowManager.GetDefaultConfig((WindowType)wndType);
+                    if (config == null)
+                        return JsonSerializer.Serialize(new Result<bool>(false, $"窗体类型不存在"));
+                    // The params are set on the config that GetDefaultConfig returned for this
+                    // window type, so the new window's page gets them.
+                    config.UrlParams = urlParms;
+                    var window = await WindowManager.Instance.TryCreateWindow(config);
+                    if (window == null)
+                        return JsonSerializer.Serialize(new Result<bool>(false, $"创建窗体失败"));
+
+                    window.BringToFront();
+                    window.Show();
+                    // The index window is shown without taking focus and becomes the WPF main
+                    // window, which matters for dialogs owned by the main window and for shutdown
+                    // mode.
+                    if (wndType == (int)WindowType.IndexWindow)
+                    {
+                        window.SetWindowNoActive();
+                        Application.Current.MainWindow = window;
+                    }
+                    // These two window types also appear without taking focus away from the window
+                    // the user is in.
+                    if (wndType == (int)WindowType.BubbleButton || wndType == (int)WindowType.PumpkinSetting)
+                    {
+                        window.SetWindowNoActive();
+                    }
+                    return JsonSerializer.Serialize(new Result<bool>(true));
+                }
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new Result<bool>(false, ex.ToString()));
+            }
+        }
+    }
+}
