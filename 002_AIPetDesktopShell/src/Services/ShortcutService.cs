@@ -2,7 +2,6 @@ using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Infrastructure.DataReport;
 using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Shell.Controls;
-using AIPetDesktop.Shell.WebMvvm.ViewModels;
 using AIPetDesktop.Shell.WindowManagement;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
@@ -18,7 +17,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Modules.IntelGameAssistant;
-using AIPetDesktop.Domain.Modules.PetFeed;
 using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 

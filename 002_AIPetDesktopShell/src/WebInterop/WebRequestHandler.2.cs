@@ -1,29 +1,14 @@
-using AIPetDesktop.Domain.Enum;
 using AIPetDesktop.Domain.EventBus;
-using AIPetDesktop.Domain.EventBus.EventData;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Modules.IntelGameAssistant;
-using AIPetDesktop.Domain.Modules.IntelGameAssistant.SDK;
-using AIPetDesktop.Domain.Modules.IntelGameAssistant.SDK.WebInterop;
-using AIPetDesktop.Domain.Modules.IntelGameAssistant.Utils;
-using AIPetDesktop.Domain.Modules.Key;
-using AIPetDesktop.Domain.Modules.NotificationSystem;
-using AIPetDesktop.Domain.Modules.Pet;
-using AIPetDesktop.Domain.Modules.ProcessWatcher;
-using AIPetDesktop.Domain.Modules.UpdateManage;
-using AIPetDesktop.Domain.Modules.WebFunction;
-using AIPetDesktop.Domain.Modules.WebFunction.Wallpaper;
 using AIPetDesktop.Domain.Shared;
 using AIPetDesktop.Infrastructure;
 using AIPetDesktop.Infrastructure.DataReport;
 using AIPetDesktop.Infrastructure.Extensions;
-using AIPetDesktop.Infrastructure.Helper;
 using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Infrastructure.Win32;
 using AIPetDesktop.Shell.Controls;
 using AIPetDesktop.Shell.WindowManagement;
-using AIPetDesktop.Shell.WindowManagement.Window;
-using LoadingIndicators.WPF;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using NLog;
@@ -39,10 +24,7 @@ using Clipboard = System.Windows.Clipboard;
 using DataFormats = System.Windows.DataFormats;
 using Point = System.Windows.Point;
 using Vector = System.Windows.Vector;
-using static AIPetDesktop.Domain.Modules.WebFunction.Wallpaper.WallpaperWindow;
-using AIPetDesktop.Infrastructure.Extensions.Flurl;
 using System.Windows.Interop;
-using AIPetDesktop.Domain.Modules.DataReportService;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.Net.Http;
@@ -52,6 +34,7 @@ using static AIPetDesktop.Domain.Jobs.AppScreenShare.AppScreenSharePermissionMan
 using AIPetDesktop.Domain.Jobs.AppScreenShare;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 namespace AIPetDesktop.Shell.WebInterop
 {
     /// <summary>

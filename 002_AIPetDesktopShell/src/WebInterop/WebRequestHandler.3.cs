@@ -4,9 +4,7 @@ using AIPetDesktop.Domain.Modules.IntelGameAssistant;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Infrastructure.Attributes;
 using AIPetDesktop.Infrastructure.Extensions;
-using AIPetDesktop.Infrastructure.AppSettings;
 using AIPetDesktop.Infrastructure.DataReport;
-using AIPetDesktop.Infrastructure.Utility;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
@@ -23,9 +21,8 @@ namespace AIPetDesktop.Shell.WebInterop
     /// success and data carries either the result or a message for the page. Failures are turned
     /// into flag=false replies rather than rethrown, except where noted below.
     /// </summary>
-    public class WebRequestHandler
+    public partial class WebRequestHandler
     {
-        private ILogger<WebRequestHandler> logger;
 
         /// <summary>
         /// 将游戏增加下载

@@ -1,5 +1,4 @@
 using AIPetDesktop.Domain.Modules.GameLibrary;
-using AIPetDesktop.Domain.Modules.GameLibraryScanner;
 using AIPetDesktop.Domain.Modules.IntelGameAssistant;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,8 +18,9 @@ using AIPetDesktop.Shell.Controls;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Infrastructure.Attributes;
 using AIPetDesktop.Infrastructure.Extensions;
-using AIPetDesktop.Shell.WindowManagement.GameStartUp;
 using AIPetDesktop.Infrastructure.Singleton;
+using System.IO;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Shell.WebInterop
 {

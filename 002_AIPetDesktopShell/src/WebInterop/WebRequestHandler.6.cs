@@ -278,4 +278,9 @@ public partial class WebRequestHandler
         }
     }
     
+    /// <summary>
+    /// 获取最后一次截图信息
+    /// </summary>
+    public string GetLastScreenshotInfo(string data) => throw new NotImplementedException();
+
 }

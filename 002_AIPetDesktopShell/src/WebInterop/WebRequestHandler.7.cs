@@ -1,31 +1,13 @@
 using AIPetDesktop.Domain;
-using AIPetDesktop.Domain.Config;
 using AIPetDesktop.Domain.Const;
 using AIPetDesktop.Domain.EventBus;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Domain.Shared;
-using AIPetDesktop.Domain.Utility;
 using AIPetDesktop.Infrastructure;
-using AIPetDesktop.Infrastructure.IntelSdk;
-using AIPetDesktop.Infrastructure.ProcessManagement;
-using AIPetDesktop.Infrastructure.Utility;
 using AIPetDesktop.Infrastructure.Win32;
-using AIPetDesktop.Service;
-using AIPetDesktop.Service.Chat;
-using AIPetDesktop.Service.Game;
-using AIPetDesktop.Service.Models;
-using AIPetDesktop.Shell.ApplicationCapture;
 using AIPetDesktop.Shell.Controls;
 using AIPetDesktop.Shell.Controls.WebWindow;
-using AIPetDesktop.Shell.DragDrop;
-using AIPetDesktop.Shell.GlobalKeyboardHook;
-using AIPetDesktop.Shell.PetMarkup;
-using AIPetDesktop.Shell.PetWindowState;
-using AIPetDesktop.Shell.ProcessManage;
-using AIPetDesktop.Shell.SceneMarkup;
-using AIPetDesktop.Shell.Services.ProcessUtilities;
-using AIPetDesktop.Shell.Utility;
 using AIPetDesktop.Shell.WindowManagement;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -37,7 +19,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
-using static AIPetDesktop.Shell.Services.ProcessUtilities.Win32ProcessUtility;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Shell.WebInterop
 {
@@ -151,5 +133,48 @@ namespace AIPetDesktop.Shell.WebInterop
                 return JsonSerializer.Serialize(new Result<bool>(false, ex.ToString()));
             }
         }
+        /// <summary>
+        /// 获取窗口是否最大化
+        /// </summary>
+        public string GetWindowMaximizedState(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 最小化窗口
+        /// </summary>
+        public string MinimizeWindow(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 最大化/还原窗口
+        /// </summary>
+        public string MaximizeWindow(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 设置窗口尺寸
+        /// </summary>
+        public string SetWindowSize(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 打开当前Web窗口的开发者工具
+        /// </summary>
+        public async Task<string> OpenDevTools() => throw new NotImplementedException();
+
+        /// <summary>
+        /// 按页面绘制的图片更新桌宠窗口的点击穿透区域
+        /// </summary>
+        public string UpdateMainWindowBackgroundImage(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 将JSON对象转换为URL参数，如 {"a":1,"b":"x y"} 转为 a=1&amp;b=x+y；不是对象时返回null
+        /// </summary>
+        private string? ConvertJsonToUrlParams(JsonNode node)
+        {
+            if (node is not JsonObject obj)
+            {
+                return null;
+            }
+            // Strings are sent as they are, any other value as its JSON text.
+            return string.Join("&", obj.Select(p => $"{HttpUtility.UrlEncode(p.Key)}={HttpUtility.UrlEncode(p.Value is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : p.Value?.ToJsonString() ?? "")}"));
+        }
+
     }
 }

@@ -8,13 +8,11 @@ using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Modules.Live2d;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Domain.Shared;
-using AIPetDesktop.Domain.Utilities;
 using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Infrastructure.Storage;
 using AIPetDesktop.Infrastructure.Win32;
 using AIPetDesktop.Shell.Controls;
 using AIPetDesktop.Shell.Controls.WebWindow;
-using AIPetDesktop.Shell.View;
 using AIPetDesktop.Shell.ViewModel.WebWindow;
 using AIPetDesktop.Shell.WindowManagement;
 using AIPetDesktop.Shell.WindowManagement.ExtScreen;
@@ -26,6 +24,7 @@ using Prism.Events;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Windows.Threading;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Shell.WebInterop
 {
@@ -984,6 +983,61 @@ namespace AIPetDesktop.Shell.WebInterop
                 });
             }
         }
+
+        /// <summary>
+        /// 获取用户信息
+        /// </summary>
+        public string getUserInfo(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 从服务端更新用户信息
+        /// </summary>
+        public async Task<string> updateUserInfo() => throw new NotImplementedException();
+
+        /// <summary>
+        /// 切换账号：退出当前用户，回到首页
+        /// </summary>
+        public async Task<string> switchAccount(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 设置聊天信息
+        /// </summary>
+        public string SetChatInfo(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 获取聊天信息
+        /// </summary>
+        public string GetChatInfo(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 设置状态信息
+        /// </summary>
+        public string SetStatusInfo(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 获取系统信息
+        /// </summary>
+        public string GetSystemInfo() => throw new NotImplementedException();
+
+        /// <summary>
+        /// 用默认浏览器打开地址
+        /// </summary>
+        public string OpenUrl(string data) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 打开QQ登录页
+        /// </summary>
+        public async Task<string> OpenQQLogin() => throw new NotImplementedException();
+
+        /// <summary>
+        /// 打开Google登录页
+        /// </summary>
+        public string OpenGoogleLogin() => throw new NotImplementedException();
+
+        /// <summary>
+        /// 检查更新
+        /// </summary>
+        public async Task<string> CheckUpdate(string data) => throw new NotImplementedException();
 
         #endregion
     }

@@ -1,28 +1,10 @@
-using AIPetDesktop.Domain.Config;
 using AIPetDesktop.Domain.Const;
 using AIPetDesktop.Domain.EventBus;
 using AIPetDesktop.Domain.Modules;
-using AIPetDesktop.Domain.Modules.NLog;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Domain.Shared;
-using AIPetDesktop.Domain.Utility;
 using AIPetDesktop.Infrastructure;
-using AIPetDesktop.Infrastructure.ProcessManagement;
-using AIPetDesktop.Infrastructure.Security;
-using AIPetDesktop.Infrastructure.Utility;
-using AIPetDesktop.Infrastructure.Web;
-using AIPetDesktop.Service;
-using AIPetDesktop.Service.Models;
-using AIPetDesktop.Service.Security;
-using AIPetDesktop.Service.UI;
-using AIPetDesktop.Shell.CommonActions;
 using AIPetDesktop.Shell.Controls.WebWindow;
-using AIPetDesktop.Shell.GameMarkup.Model;
-using AIPetDesktop.Shell.IntelSDK;
-using AIPetDesktop.Shell.Models;
-using AIPetDesktop.Shell.ProcessManage;
-using AIPetDesktop.Shell.Utility;
-using AIPetDesktop.Shell.Utility.SystemUtility;
 using AIPetDesktop.Shell.WindowManagement;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -37,6 +19,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Shell.WebInterop
 {
@@ -120,13 +103,13 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = handler.getUserInfo(data);
                     break;
                 case "game-process-function":
-                    rtn = handler.GameProcessFunction(data);
+                    rtn = await handler.processingGameLibraryRequest(data);
                     break;
                 case "game-library-function":
-                    rtn = await handler.GameLibraryFunction(data);
+                    rtn = await handler.HandlerGameLibraryByContentAsync(data);
                     break;
                 case "file-choose-function":
-                    rtn = await handler.FileChooseFunction(data);
+                    rtn = await handler.HandleGameLibraryAsync(data);
                     break;
 
                 case "switchToSuspendedBallModel":
@@ -178,7 +161,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = handler.GetCurrentWindowBounds(data);
                     break;
                 case "changeModel":
-                    rtn = await handler.ChangeModel(data);
+                    rtn = await handler.HandleChangeModel(data);
                     break;
                 case "getWindowMaximizedState":
                     rtn = handler.GetWindowMaximizedState(data);
@@ -236,7 +219,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = handler.GetStatusInfo(data);
                     break;
                 case "system_message":
-                    rtn = await handler.SystemMessage(data);
+                    rtn = await handler.HandleOnlineDevicesMessage(data);
                     break;
                 case "setWindowSize":
                     rtn = handler.SetWindowSize(data);
@@ -278,10 +261,10 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = await handler.ToggleAllProcesses(data);
                     break;
                 case "getGameMarkupList":
-                    rtn = await handler.GetGameMarkupList(data);
+                    rtn = await handler.GetSceneList(data);
                     break;
                 case "getGameList":
-                    rtn = await handler.GetGameList();
+                    rtn = await handler.GetMarkupedGames();
                     break;
                 case "getGameMarkupDetail":
                     rtn = await handler.GetGameMarkupDetail(data);
@@ -293,10 +276,10 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = await handler.CancelMarkup();
                     break;
                 case "confirmMarkup":
-                    rtn = await handler.Markup(true);
+                    rtn = await handler.StartRecordTheLocationAdvise(data, true);
                     break;
                 case "markup":
-                    rtn = await handler.Markup();
+                    rtn = await handler.StartRecordTheLocationAdvise(data, null);
                     break;
                 case "backToDraftMarkup":
                     rtn = await handler.BackToDraftMarkup(data);
@@ -311,7 +294,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = await handler.ShareGameMarkup(data);
                     break;
                 case "deployGameMarkup":
-                    rtn = await handler.DeployGameMarkup(data);
+                    rtn = await handler.HandleDeployAndMarkup(data);
                     break;
                 case "getIntelGameDataPackageList":
                     rtn = await handler.GetIntelGameDataPackageList();

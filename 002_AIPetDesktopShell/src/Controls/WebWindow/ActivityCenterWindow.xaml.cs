@@ -6,6 +6,7 @@ using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Shell.Controls.WebWindow;
 

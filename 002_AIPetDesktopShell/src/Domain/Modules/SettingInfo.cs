@@ -1,0 +1,26 @@
+using Microsoft.Extensions.Configuration;
+
+namespace AIPetDesktop.Domain.Modules
+{
+    /// <summary>
+    /// The user's settings, section SettingInfo of appsetting.json; pages read and write them by
+    /// their key names.
+    /// </summary>
+    public class SettingInfo
+    {
+        /// <summary>JSON object of shortcut name to key gesture, e.g. {"recordKey":"ALT+X"}.</summary>
+        [ConfigurationKeyName("shortcutKey")]
+        public string ShortcutKey { get; set; }
+
+        /// <summary>"desktop" or "suspended".</summary>
+        [ConfigurationKeyName("petDisplayMode")]
+        public string PetDisplayMode { get; set; }
+
+        /// <summary>"light" or "dark".</summary>
+        [ConfigurationKeyName("themeMode")]
+        public string ThemeMode { get; set; }
+
+        [ConfigurationKeyName("language")]
+        public string Language { get; set; }
+    }
+}
