@@ -25,6 +25,8 @@ namespace AIPetDesktop.Domain.Shared
         ZenreViaWindow = 12,
         IndexWindow = 13,
         BubbleButton = 14,
+        Performance = 15,
+        Notification = 16,
         /// <summary>The window that shows the pet's model.</summary>
         Live2D_HOST_WINDOW = 1001,
     }
