@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Interop;
+using AIPetDesktop.Domain.Const;
 using AIPetDesktop.Domain.Shared;
 using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Shell.Controls.WebWindow;
@@ -69,6 +70,7 @@ namespace AIPetDesktop.Shell.WindowManagement
                 WindowType.ZenreViaActivity => new WindowConfig { Create = plain, Url = "", Width = 1100, Height = 720 },
                 WindowType.Performance => new WindowConfig { Create = plain, Url = "performance.html", Width = 360, Height = 240, Topmost = true, ShowInTaskbar = false },
                 WindowType.Notification => new WindowConfig { Create = plain, Url = "notification.html", Width = 360, Height = 160, Topmost = true, ShowInTaskbar = false },
+                WindowType.QQLogin => new WindowConfig { Create = plain, Url = ProductConfig.QQLoginUrl, Width = 480, Height = 640 },
                 WindowType.BubbleButton => new WindowConfig { Create = transparent, Url = "bubble-button.html", Width = 64, Height = 64 },
                 WindowType.Live2D_HOST_WINDOW => new WindowConfig { Create = transparent, Url = "live2d.html", Width = 400, Height = 500 },
                 _ => null

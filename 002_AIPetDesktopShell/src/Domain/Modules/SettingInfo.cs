@@ -22,5 +22,9 @@ namespace AIPetDesktop.Domain.Modules
 
         [ConfigurationKeyName("language")]
         public string Language { get; set; }
+
+        /// <summary>Whether the Intel AI SDK is switched on.</summary>
+        [ConfigurationKeyName("intelSdkEnabled")]
+        public bool IntelSdkEnabled { get; set; }
     }
 }

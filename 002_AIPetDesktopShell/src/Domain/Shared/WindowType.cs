@@ -27,6 +27,7 @@ namespace AIPetDesktop.Domain.Shared
         BubbleButton = 14,
         Performance = 15,
         Notification = 16,
+        QQLogin = 17,
         /// <summary>The window that shows the pet's model.</summary>
         Live2D_HOST_WINDOW = 1001,
     }

@@ -1,19 +1,14 @@
 namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
 {
     /// <summary>
-    /// The game assistant's scenes and scene data packages.
+    /// The game assistant: the processor check and the scene data packages (the scenes are in
+    /// IntelGameAssistantController.Scenes.cs).
     /// </summary>
-    public class IntelGameAssistantController
+    public partial class IntelGameAssistantController
     {
         public bool IsSupportedIntelUltraCPU => throw new NotImplementedException();
 
-        public Task<object> GetGameSceneOverviewDetailFromDb(long id) => throw new NotImplementedException();
 
-        public Task<(bool success, string error)> BackToDraft(List<long> ids) => throw new NotImplementedException();
-
-        public Task<(bool success, string error)> DeleteGameSceneByDb(long id) => throw new NotImplementedException();
-
-        public Task<(bool success, string error)> ModifyGameSceneDetailInfoByDB(GameSceneDetailInfo detailInfo) => throw new NotImplementedException();
 
         public Task<object> HandleScenesCloudData() => throw new NotImplementedException();
 
@@ -23,8 +18,5 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
 
         public (bool flag, string data) CancelDownloadGameList(string gameStorageName) => throw new NotImplementedException();
 
-        public IAsyncEnumerable<int> ShareMarkupToCloud(List<long> ids) => throw new NotImplementedException();
-
-        public IAsyncEnumerable<int> Build(List<long>? ids, bool needShare) => throw new NotImplementedException();
     }
 }
