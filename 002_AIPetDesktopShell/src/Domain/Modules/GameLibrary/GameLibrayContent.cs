@@ -1,12 +1,33 @@
+using Microsoft.Extensions.DependencyInjection;
+using AppContext = AIPetDesktop.Domain.Shared.AppContext;
+
 namespace AIPetDesktop.Domain.Modules.GameLibrary
 {
     /// <summary>
-    /// The local game library by game id.
+    /// The local game library by game id: the same library as the GameLibraryExport singleton of the service provider.
     /// </summary>
     public static class GameLibrayContent
     {
-        public static Task<GameLibraryExport.GameFrontData?> GetGameFrontDataById(int gameId) => throw new NotImplementedException();
+        private static GameLibraryExport Library => AppContext.ServiceProvider.GetRequiredService<GameLibraryExport>();
 
-        public static Task<bool> RemoveByIdAsync(List<int> gameIds) => throw new NotImplementedException();
+        /// <summary>
+        /// The data of one game, or null when it is not in the library.
+        /// </summary>
+        public static Task<GameLibraryExport.GameFrontData?> GetGameFrontDataById(int gameId)
+        {
+            return Library.GetGameById(gameId);
+        }
+
+        /// <summary>
+        /// Removes these games from the library and saves it; false when the list is empty or none of them was in it.
+        /// </summary>
+        public static async Task<bool> RemoveByIdAsync(List<int> gameIds)
+        {
+            if (gameIds == null || gameIds.Count == 0)
+            {
+                return false;
+            }
+            return await Library.RemoveGames(gameIds);
+        }
     }
 }
