@@ -5,11 +5,13 @@ using AIPetDesktop.Domain.EventBus;
 using AIPetDesktop.Domain.Jobs.AppScreenShare;
 using AIPetDesktop.Domain.Jobs.VisibleApplication;
 using AIPetDesktop.Domain.Modules;
+using AIPetDesktop.Domain.Modules.CloudStorage;
 using AIPetDesktop.Domain.Modules.GameLibrary;
 using AIPetDesktop.Domain.Modules.IntelGameAssistant;
 using AIPetDesktop.Domain.Modules.Live2d;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Domain.Shared;
+using AIPetDesktop.Infrastructure.CloudObjectStorage;
 using AIPetDesktop.Infrastructure.DataReport;
 using AIPetDesktop.Shell.WebInterop;
 using AIPetDesktop.Shell.WindowManagement;
@@ -65,6 +67,8 @@ namespace AIPetDesktop.Shell
             services.AddSingleton<VisibleApplicationMonitor>();
             services.AddSingleton<GameLibraryExport>();
             services.AddSingleton<Live2dModelManager>();
+            services.AddSingleton<ICloudObjectStorageConfigProvider, CloudObjectStorageConfigProvider>();
+            services.AddSingleton<CloudObjectStorager>();
 
             _host = builder.Build();
             // The dispatcher subscribes through this provider in its constructor, so it is set

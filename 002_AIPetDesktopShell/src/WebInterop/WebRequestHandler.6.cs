@@ -281,6 +281,35 @@ public partial class WebRequestHandler
     /// <summary>
     /// 获取最后一次截图信息
     /// </summary>
-    public string GetLastScreenshotInfo(string data) => throw new NotImplementedException();
+    public string GetLastScreenshotInfo(string data)
+    {
+        try
+        {
+            var gameMarkupController = AppContext.ServiceProvider?.GetRequiredService<GameMarkupController>();
+            if (gameMarkupController == null)
+            {
+                return JsonSerializer.Serialize(new { success = false, message = "GameMarkupController未初始化" });
+            }
+            // A capture whose files were removed since (its scene deleted) counts as none.
+            var screenshot = gameMarkupController.LastScreenshot;
+            if (screenshot == null || !System.IO.File.Exists(screenshot.ImagePath))
+            {
+                return JsonSerializer.Serialize(new { success = false, message = "暂无截图" });
+            }
+            var screenshotInfo = new
+            {
+                image = GameMarkupPathHelper.GetGameMarkupImageWebResource(screenshot.ImagePath),
+                thumbnail = GameMarkupPathHelper.GetGameMarkupImageWebResource(screenshot.ThumbnailPath),
+                game = screenshot.Game,
+                time = screenshot.Time.ToUnixTimeMilliseconds()
+            };
+            return JsonSerializer.Serialize(new { success = true, message = "", data = screenshotInfo });
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "获取最后一次截图信息失败");
+            return JsonSerializer.Serialize(new { success = false, message = "获取最后一次截图信息失败" });
+        }
+    }
 
 }

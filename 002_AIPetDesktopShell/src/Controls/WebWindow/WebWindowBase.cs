@@ -80,6 +80,7 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
             var core = WebView.CoreWebView2;
             core.AddHostObjectToScript("dispatcher", AppContext.ServiceProvider.GetRequiredService<IWebInterop>());
             core.SetVirtualHostNameToFolderMapping(Host, WebRoot, CoreWebView2HostResourceAccessKind.Allow);
+            core.SetVirtualHostNameToFolderMapping(Domain.Modules.IntelGameAssistant.GameMarkupPathHelper.ImageHost, Domain.Modules.IntelGameAssistant.GameMarkupPathHelper.ImageDirectory, CoreWebView2HostResourceAccessKind.Allow);
             if (_pendingSource != null)
             {
                 core.Navigate(_pendingSource);
