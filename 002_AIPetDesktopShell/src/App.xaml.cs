@@ -75,6 +75,8 @@ namespace AIPetDesktop.Shell
             var lifetime = _host.Services.GetRequiredService<IHostApplicationLifetime>();
             lifetime.ApplicationStopping.Register(() => Dispatcher.InvokeAsync(() => Shutdown()));
             SubscribeWindowEvents(_host.Services.GetRequiredService<IEventAggregator>());
+            // Made here so that it subscribes to IntelSdkEnabledChangeEvent (and starts the Intel AI runtime when enabled).
+            _host.Services.GetRequiredService<IntelGameAssistantLifetime>();
 
             var indexWindow = await WindowManager.Instance.TryCreateDefaultWindow(WindowType.IndexWindow);
             if (indexWindow == null)

@@ -25,5 +25,8 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
 
         [ErrorMessage("Intel AI SDK 正在启动，请稍后再试")]
         IntelSdkStarting = InitAppidFail,
+
+        [ErrorMessage("Intel AI SDK 未安装，请先安装")]
+        NotInstalled = 3,
     }
 }
