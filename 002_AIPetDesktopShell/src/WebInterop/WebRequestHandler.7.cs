@@ -135,33 +135,138 @@ namespace AIPetDesktop.Shell.WebInterop
         }
         /// <summary>
         /// 获取窗口是否最大化
+        /// 请求 {"windowId": 窗口类型}；data 为窗口是否最大化
         /// </summary>
-        public string GetWindowMaximizedState(string data) => throw new NotImplementedException();
+        public string GetWindowMaximizedState(string data)
+        {
+            return InvokeOnRequestWindow(data, (window, req) => window.WindowState == WindowState.Maximized);
+        }
 
         /// <summary>
         /// 最小化窗口
+        /// 请求 {"windowId": 窗口类型}
         /// </summary>
-        public string MinimizeWindow(string data) => throw new NotImplementedException();
+        public string MinimizeWindow(string data)
+        {
+            return InvokeOnRequestWindow(data, (window, req) =>
+            {
+                window.WindowState = WindowState.Minimized;
+                return null;
+            });
+        }
 
         /// <summary>
         /// 最大化/还原窗口
+        /// 请求 {"windowId": 窗口类型}；最大化的窗口还原，其它的最大化；data 为之后是否最大化
         /// </summary>
-        public string MaximizeWindow(string data) => throw new NotImplementedException();
+        public string MaximizeWindow(string data)
+        {
+            return InvokeOnRequestWindow(data, (window, req) =>
+            {
+                window.WindowState = window.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+                return window.WindowState == WindowState.Maximized;
+            });
+        }
 
         /// <summary>
         /// 设置窗口尺寸
+        /// 请求 {"windowId": 窗口类型, "width": 宽, "height": 高}（WPF单位，大于0）
         /// </summary>
-        public string SetWindowSize(string data) => throw new NotImplementedException();
+        public string SetWindowSize(string data)
+        {
+            return InvokeOnRequestWindow(data, (window, req) =>
+            {
+                var width = req["width"]?.GetValue<double>() ?? 0;
+                var height = req["height"]?.GetValue<double>() ?? 0;
+                if (width <= 0 || height <= 0)
+                {
+                    throw new ArgumentException("窗口尺寸无效");
+                }
+                window.Width = width;
+                window.Height = height;
+                return null;
+            });
+        }
 
         /// <summary>
         /// 打开当前Web窗口的开发者工具
+        /// 当前窗口为获得焦点的Web窗口；data 为其窗口类型
         /// </summary>
-        public async Task<string> OpenDevTools() => throw new NotImplementedException();
+        public async Task<string> OpenDevTools()
+        {
+            try
+            {
+                return await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    var window = WindowManager.Instance.GetAllWebWindows().FirstOrDefault(w => w.IsActive);
+                    if (window?.WebView.CoreWebView2 == null)
+                    {
+                        return JsonSerializer.Serialize(new { success = false, message = "没有活动的Web窗口" });
+                    }
+                    window.WebView.CoreWebView2.OpenDevToolsWindow();
+                    return JsonSerializer.Serialize(new { success = true, data = (int)window.WindowType });
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new { success = false, message = ex.Message });
+            }
+        }
 
         /// <summary>
         /// 按页面绘制的图片更新桌宠窗口的点击穿透区域
+        /// 请求 {"windowId": 窗口类型, "image": 页面绘制内容的图片，PNG的data URL（data:image/png;base64,...）或base64}；
+        /// 图片铺满整个窗口，透明处点击穿透到下层窗口。只用于透明窗口。
         /// </summary>
-        public string UpdateMainWindowBackgroundImage(string data) => throw new NotImplementedException();
+        public string UpdateMainWindowBackgroundImage(string data)
+        {
+            return InvokeOnRequestWindow(data, (window, req) =>
+            {
+                if (window is not TransparentWebWindow transparentWindow)
+                {
+                    throw new ArgumentException("窗口不支持点击穿透");
+                }
+                var image = req["image"]?.GetValue<string>();
+                if (string.IsNullOrEmpty(image))
+                {
+                    throw new ArgumentException("图片为空");
+                }
+                // A data URL carries the base64 after its first comma.
+                if (image.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
+                {
+                    image = image[(image.IndexOf(',') + 1)..];
+                }
+                transparentWindow.UpdateHitTestRegion(Convert.FromBase64String(image));
+                return null;
+            });
+        }
+
+        /// <summary>
+        /// Runs the action on the UI thread with the open window of the type the request's
+        /// "windowId" names; the reply's data is what the action returns. success is false when
+        /// that window is not open or the action throws (the exception's message).
+        /// </summary>
+        private string InvokeOnRequestWindow(string data, Func<Window, JsonNode, object?> action)
+        {
+            try
+            {
+                var req = JsonNode.Parse(data);
+                var windowId = req["windowId"].GetValue<int>();
+                return Application.Current.Dispatcher.Invoke(() =>
+                {
+                    var window = WindowManager.Instance.GetActiveWindow((WindowType)windowId);
+                    if (window == null)
+                    {
+                        return JsonSerializer.Serialize(new { success = false, message = "窗口不存在" });
+                    }
+                    return JsonSerializer.Serialize(new { success = true, data = action(window, req) });
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new { success = false, message = ex.Message });
+            }
+        }
 
         /// <summary>
         /// 将JSON对象转换为URL参数，如 {"a":1,"b":"x y"} 转为 a=1&amp;b=x+y；不是对象时返回null

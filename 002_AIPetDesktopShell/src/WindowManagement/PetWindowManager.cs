@@ -1,4 +1,9 @@
 using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
+using AIPetDesktop.Domain.Modules;
+using AIPetDesktop.Domain.Shared;
+using Microsoft.Extensions.Logging;
 
 namespace AIPetDesktop.Shell.WindowManagement
 {
@@ -7,15 +12,141 @@ namespace AIPetDesktop.Shell.WindowManagement
     /// </summary>
     public class PetWindowManager
     {
+        /// <summary>The mode names, as the petDisplayMode setting stores them.</summary>
+        private const string SuspendedModeName = "suspended";
+        private const string DesktopModeName = "desktop";
+
+        /// <summary>Side of the square suspended-ball window, in WPF units.</summary>
+        private const double SuspendedBallSize = 80;
+
+        /// <summary>Gap between the window and the right and bottom edges of the working area.</summary>
+        private const double EdgeMargin = 20;
+
+        private readonly ISettingsService _settingsService;
+        private readonly ILogger<PetWindowManager> _logger;
+
+        /// <summary>
+        /// The mode once the pet window has taken one or a switch was asked for; until then the
+        /// mode is the one the petDisplayMode setting names.
+        /// </summary>
+        private bool? _isSuspendedBallMode;
+
+        public PetWindowManager(ISettingsService settingsService, ILogger<PetWindowManager> logger)
+        {
+            _settingsService = settingsService;
+            _logger = logger;
+        }
+
         /// <summary>True in suspended-ball mode.</summary>
-        public bool GetCurrentMode() => throw new NotImplementedException();
+        public bool GetCurrentMode()
+        {
+            return _isSuspendedBallMode ?? (_settingsService.SettingInfo?.PetDisplayMode == SuspendedModeName);
+        }
 
-        public string GetCurrentModeName() => throw new NotImplementedException();
+        /// <summary>"suspended" or "desktop", the values of the petDisplayMode setting.</summary>
+        public string GetCurrentModeName()
+        {
+            return GetCurrentMode() ? SuspendedModeName : DesktopModeName;
+        }
 
-        public Window? GetPetWindow() => throw new NotImplementedException();
+        /// <summary>The open pet window (Live2D host), or null.</summary>
+        public Window? GetPetWindow()
+        {
+            return WindowManager.Instance.GetActiveWindow(WindowType.Live2D_HOST_WINDOW);
+        }
 
-        public bool PetWindowVisibleSwitch(Window window, bool visible) => throw new NotImplementedException();
+        /// <summary>
+        /// Shows or hides the window; false when it already was in that state.
+        /// </summary>
+        public bool PetWindowVisibleSwitch(Window window, bool visible)
+        {
+            return window.Dispatcher.Invoke(() =>
+            {
+                if ((window.Visibility == Visibility.Visible) == visible)
+                {
+                    return false;
+                }
+                if (visible)
+                {
+                    window.Show();
+                }
+                else
+                {
+                    window.Hide();
+                }
+                return true;
+            });
+        }
 
-        public bool SetSuspendedBallMode(bool suspended) => throw new NotImplementedException();
+        /// <summary>
+        /// Switches to the suspended ball (true) or the desktop pet (false) and gives the open pet
+        /// window that mode's size and place; false when already in that mode. A pet window opened
+        /// later takes the mode when it is shown.
+        /// </summary>
+        public bool SetSuspendedBallMode(bool suspended)
+        {
+            if (GetCurrentMode() == suspended)
+            {
+                return false;
+            }
+            _isSuspendedBallMode = suspended;
+            _logger.LogInformation("桌宠窗口切换为{0}模式", GetCurrentModeName());
+            var window = GetPetWindow();
+            if (window != null)
+            {
+                window.Dispatcher.Invoke(() =>
+                {
+                    // A window not shown yet gets its layout from ApplyCurrentMode when it loads.
+                    if (window.IsLoaded)
+                    {
+                        ApplyLayout(window);
+                    }
+                });
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Called by the pet window when it is first shown: fixes the mode (from the setting
+        /// unless a switch came first) and gives the window its size and place.
+        /// </summary>
+        public void ApplyCurrentMode(Window window)
+        {
+            _isSuspendedBallMode = GetCurrentMode();
+            ApplyLayout(window);
+        }
+
+        /// <summary>
+        /// The mode's size and place in the working area of the window's screen: the desktop pet
+        /// at the size of its window config in the bottom right corner, the ball at the right edge,
+        /// two thirds of the way down. Runs on the UI thread.
+        /// </summary>
+        private void ApplyLayout(Window window)
+        {
+            var suspended = GetCurrentMode();
+            double width = SuspendedBallSize;
+            double height = SuspendedBallSize;
+            if (!suspended)
+            {
+                var config = WindowManager.GetDefaultConfig(WindowType.Live2D_HOST_WINDOW);
+                width = config.Width;
+                height = config.Height;
+            }
+            var hwnd = new WindowInteropHelper(window).EnsureHandle();
+            var area = System.Windows.Forms.Screen.FromHandle(hwnd).WorkingArea;
+            // The working area is in physical pixels, the window's size and place in WPF units.
+            var dpi = VisualTreeHelper.GetDpi(window);
+            var areaLeft = area.Left / dpi.DpiScaleX;
+            var areaTop = area.Top / dpi.DpiScaleY;
+            var areaRight = area.Right / dpi.DpiScaleX;
+            var areaBottom = area.Bottom / dpi.DpiScaleY;
+
+            window.Width = width;
+            window.Height = height;
+            window.Left = Math.Max(areaLeft, areaRight - width - EdgeMargin);
+            window.Top = suspended
+                ? Math.Max(areaTop, areaTop + (areaBottom - areaTop) * 2 / 3 - height / 2)
+                : Math.Max(areaTop, areaBottom - height - EdgeMargin);
+        }
     }
 }
