@@ -75,6 +75,10 @@ namespace AIPetDesktop.Shell
             var lifetime = _host.Services.GetRequiredService<IHostApplicationLifetime>();
             lifetime.ApplicationStopping.Register(() => Dispatcher.InvokeAsync(() => Shutdown()));
             SubscribeWindowEvents(_host.Services.GetRequiredService<IEventAggregator>());
+            // The saved language and theme apply from the start, as setSettingInfo applies them.
+            var settingInfo = _host.Services.GetRequiredService<ISettingsService>().SettingInfo;
+            UserState.Language = settingInfo.Language?.Split('-')[0];
+            Controls.BasicTheme.SetBasicTheme(settingInfo.ThemeMode == "dark");
 
             var indexWindow = await WindowManager.Instance.TryCreateDefaultWindow(WindowType.IndexWindow);
             if (indexWindow == null)

@@ -1,13 +1,16 @@
 using System.Data;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
+using AIPetDesktop.Domain.Const;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Modules.Live2d;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Domain.Shared;
+using AIPetDesktop.Infrastructure.Device;
 using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Infrastructure.Storage;
 using AIPetDesktop.Infrastructure.Win32;
@@ -23,6 +26,7 @@ using Microsoft.Web.WebView2.Wpf;
 using Prism.Events;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Net.Http;
 using System.Windows.Threading;
 using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
@@ -985,59 +989,441 @@ namespace AIPetDesktop.Shell.WebInterop
         }
 
         /// <summary>
+        /// The client of the requests to the backend.
+        /// </summary>
+        private static readonly HttpClient backendClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+
+        /// <summary>
+        /// GETs the backend address with the common headers and returns the answer's JSON.
+        /// </summary>
+        private static async Task<JsonNode?> GetFromBackendAsync(string url)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            foreach (var header in AppContext.GetCommonHeader())
+            {
+                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            using var response = await backendClient.SendAsync(request);
+            response.EnsureSuccessStatusCode();
+            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        /// <summary>
         /// 获取用户信息
         /// </summary>
-        public string getUserInfo(string data) => throw new NotImplementedException();
+        public string getUserInfo(string data)
+        {
+            try
+            {
+                // Only what updateUserInfo last fetched is served; nothing is requested here.
+                var userInfo = UserState.UserInfo;
+                if (userInfo == null)
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "用户信息不存在"
+                    });
+                }
+                return JsonSerializer.Serialize(new
+                {
+                    success = true,
+                    data = userInfo
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 从服务端更新用户信息
         /// </summary>
-        public async Task<string> updateUserInfo() => throw new NotImplementedException();
+        public async Task<string> updateUserInfo()
+        {
+            try
+            {
+                // The backend's answer is kept as it is; the token in the common headers names
+                // the user.
+                var userInfo = await GetFromBackendAsync(ProductConfig.UserInfoUrl);
+                UserState.UserInfo = userInfo;
+                return JsonSerializer.Serialize(new
+                {
+                    success = true,
+                    data = userInfo
+                });
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "更新用户信息失败");
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.Message
+                });
+            }
+        }
 
         /// <summary>
         /// 切换账号：退出当前用户，回到首页
         /// </summary>
-        public async Task<string> switchAccount(string data) => throw new NotImplementedException();
+        public async Task<string> switchAccount(string data)
+        {
+            try
+            {
+                // Clears the user's data and deletes the saved token, so the next start is signed
+                // out as well.
+                UserState.ClearUserData();
+                var startPage = WindowManager.GetDefaultConfig(WindowType.IndexWindow).Url;
+                var window = WindowManager.Instance.GetActiveWindow(WindowType.IndexWindow);
+                if (window is WebWindowBase indexWindow)
+                {
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        indexWindow.Source = startPage;
+                        indexWindow.BringToFront();
+                    });
+                }
+                else
+                {
+                    // A closed index window is opened again; it starts on its start page.
+                    var newWindow = await WindowManager.Instance.TryCreateDefaultWindow(WindowType.IndexWindow);
+                    if (newWindow == null)
+                    {
+                        return JsonSerializer.Serialize(new
+                        {
+                            success = false,
+                            message = "窗口创建失败"
+                        });
+                    }
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        newWindow.Show();
+                        newWindow.BringToFront();
+                    });
+                }
+                return JsonSerializer.Serialize(new
+                {
+                    success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 设置聊天信息
         /// </summary>
-        public string SetChatInfo(string data) => throw new NotImplementedException();
+        public string SetChatInfo(string data)
+        {
+            try
+            {
+                var info = JsonNode.Parse(data)?["info"];
+                if (info == null)
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "数据为空"
+                    });
+                }
+                UserState.ChatInfo = info;
+                return JsonSerializer.Serialize(new
+                {
+                    success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 获取聊天信息
         /// </summary>
-        public string GetChatInfo(string data) => throw new NotImplementedException();
+        public string GetChatInfo(string data)
+        {
+            try
+            {
+                // Like GetStatusInfo: null while no page has set it.
+                return JsonSerializer.Serialize(new
+                {
+                    success = true,
+                    data = UserState.ChatInfo
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 设置状态信息
         /// </summary>
-        public string SetStatusInfo(string data) => throw new NotImplementedException();
+        public string SetStatusInfo(string data)
+        {
+            try
+            {
+                var info = JsonNode.Parse(data)?["info"];
+                if (info == null)
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "数据为空"
+                    });
+                }
+                UserState.StatusInfo = info;
+                return JsonSerializer.Serialize(new
+                {
+                    success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 获取系统信息
         /// </summary>
-        public string GetSystemInfo() => throw new NotImplementedException();
+        public string GetSystemInfo()
+        {
+            try
+            {
+                var processor = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString", null) as string;
+                var memory = new MemoryStatusEx { dwLength = (uint)Marshal.SizeOf<MemoryStatusEx>() };
+                GlobalMemoryStatusEx(ref memory);
+                return JsonSerializer.Serialize(new
+                {
+                    success = true,
+                    data = new
+                    {
+                        os = RuntimeInformation.OSDescription,
+                        osVersion = Environment.OSVersion.VersionString,
+                        architecture = RuntimeInformation.OSArchitecture.ToString(),
+                        processor = processor?.Trim() ?? "",
+                        // Logical processors.
+                        cores = Environment.ProcessorCount,
+                        totalMemory = memory.ullTotalPhys,
+                        availableMemory = memory.ullAvailPhys,
+                        appVersion = AppContext.AppVersion,
+                        deviceId = DeviceInfoManager.GetNativeDeviceId()
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MemoryStatusEx
+        {
+            public uint dwLength;
+            public uint dwMemoryLoad;
+            public ulong ullTotalPhys;
+            public ulong ullAvailPhys;
+            public ulong ullTotalPageFile;
+            public ulong ullAvailPageFile;
+            public ulong ullTotalVirtual;
+            public ulong ullAvailVirtual;
+            public ulong ullAvailExtendedVirtual;
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
 
         /// <summary>
         /// 用默认浏览器打开地址
         /// </summary>
-        public string OpenUrl(string data) => throw new NotImplementedException();
+        public string OpenUrl(string data)
+        {
+            try
+            {
+                var url = JsonNode.Parse(data)?["data"]?["url"]?.GetValue<string>();
+                // Only absolute http and https addresses are handed to the shell.
+                if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "无效的地址"
+                    });
+                }
+                OpenInBrowser(uri.AbsoluteUri);
+                return JsonSerializer.Serialize(new
+                {
+                    success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
+
+        /// <summary>
+        /// Opens the address in the default browser.
+        /// </summary>
+        private static void OpenInBrowser(string url)
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+        }
 
         /// <summary>
         /// 打开QQ登录页
         /// </summary>
-        public async Task<string> OpenQQLogin() => throw new NotImplementedException();
+        public async Task<string> OpenQQLogin()
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(ProductConfig.QQLoginUrl))
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "QQ登录地址未配置"
+                    });
+                }
+                // The window's default config loads ProductConfig.QQLoginUrl; an open one is
+                // brought to the front.
+                var window = WindowManager.Instance.GetActiveWindow(WindowType.QQLogin)
+                    ?? await WindowManager.Instance.TryCreateDefaultWindow(WindowType.QQLogin);
+                if (window == null)
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "窗口创建失败"
+                    });
+                }
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    window.Show();
+                    window.BringToFront();
+                });
+                return JsonSerializer.Serialize(new
+                {
+                    success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 打开Google登录页
         /// </summary>
-        public string OpenGoogleLogin() => throw new NotImplementedException();
+        public string OpenGoogleLogin()
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(ProductConfig.GoogleLoginUrl))
+                {
+                    return JsonSerializer.Serialize(new
+                    {
+                        success = false,
+                        message = "Google登录地址未配置"
+                    });
+                }
+                // Google's sign-in is done in the system browser, not in a web window.
+                OpenInBrowser(ProductConfig.GoogleLoginUrl);
+                return JsonSerializer.Serialize(new
+                {
+                    success = true
+                });
+            }
+            catch (Exception ex)
+            {
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.ToString()
+                });
+            }
+        }
 
         /// <summary>
         /// 检查更新
         /// </summary>
-        public async Task<string> CheckUpdate(string data) => throw new NotImplementedException();
+        public async Task<string> CheckUpdate(string data)
+        {
+            try
+            {
+                // The update address answers {"version": "x.y.z", "downloadUrl": "..."} for the
+                // channel and version in the common headers.
+                var latest = await GetFromBackendAsync(ProductConfig.UpdateCheckUrl);
+                var latestVersion = latest?["version"]?.GetValue<string>() ?? "";
+                var downloadUrl = latest?["downloadUrl"]?.GetValue<string>() ?? "";
+                var currentVersion = AppContext.AppVersion;
+                var hasUpdate = Version.TryParse(latestVersion, out var latestParsed)
+                    && Version.TryParse(currentVersion, out var currentParsed)
+                    && latestParsed > currentParsed;
+                return JsonSerializer.Serialize(new
+                {
+                    success = true,
+                    data = new
+                    {
+                        hasUpdate,
+                        currentVersion,
+                        latestVersion,
+                        downloadUrl
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "检查更新失败");
+                return JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    message = ex.Message
+                });
+            }
+        }
 
         #endregion
     }
