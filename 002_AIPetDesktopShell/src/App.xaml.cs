@@ -81,6 +81,10 @@ namespace AIPetDesktop.Shell
             SubscribeWindowEvents(_host.Services.GetRequiredService<IEventAggregator>());
             // Made here so that it subscribes to IntelSdkEnabledChangeEvent (and starts the Intel AI runtime when enabled).
             _host.Services.GetRequiredService<IntelGameAssistantLifetime>();
+            // The saved language and theme apply from the start, as setSettingInfo applies them.
+            var settingInfo = _host.Services.GetRequiredService<ISettingsService>().SettingInfo;
+            UserState.Language = settingInfo.Language?.Split('-')[0];
+            Controls.BasicTheme.SetBasicTheme(settingInfo.ThemeMode == "dark");
 
             var indexWindow = await WindowManager.Instance.TryCreateDefaultWindow(WindowType.IndexWindow);
             if (indexWindow == null)
