@@ -81,6 +81,8 @@ namespace AIPetDesktop.Shell
             SubscribeWindowEvents(_host.Services.GetRequiredService<IEventAggregator>());
             // Made here so that it subscribes to IntelSdkEnabledChangeEvent (and starts the Intel AI runtime when enabled).
             _host.Services.GetRequiredService<IntelGameAssistantLifetime>();
+            // Made here so that it follows the foreground application from the start.
+            _host.Services.GetRequiredService<VisibleApplicationMonitor>();
             // The saved language and theme apply from the start, as setSettingInfo applies them.
             var settingInfo = _host.Services.GetRequiredService<ISettingsService>().SettingInfo;
             UserState.Language = settingInfo.Language?.Split('-')[0];

@@ -26,7 +26,6 @@ using Microsoft.Web.WebView2.Wpf;
 using Prism.Events;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Net.Http;
 using System.Windows.Threading;
 using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
@@ -989,26 +988,6 @@ namespace AIPetDesktop.Shell.WebInterop
         }
 
         /// <summary>
-        /// The client of the requests to the backend.
-        /// </summary>
-        private static readonly HttpClient backendClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-
-        /// <summary>
-        /// GETs the backend address with the common headers and returns the answer's JSON.
-        /// </summary>
-        private static async Task<JsonNode?> GetFromBackendAsync(string url)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            foreach (var header in AppContext.GetCommonHeader())
-            {
-                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-            }
-            using var response = await backendClient.SendAsync(request);
-            response.EnsureSuccessStatusCode();
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync());
-        }
-
-        /// <summary>
         /// 获取用户信息
         /// </summary>
         public string getUserInfo(string data)
@@ -1050,7 +1029,7 @@ namespace AIPetDesktop.Shell.WebInterop
             {
                 // The backend's answer is kept as it is; the token in the common headers names
                 // the user.
-                var userInfo = await GetFromBackendAsync(ProductConfig.UserInfoUrl);
+                var userInfo = await BackendClient.GetJsonAsync(ProductConfig.UserInfoUrl);
                 UserState.UserInfo = userInfo;
                 return JsonSerializer.Serialize(new
                 {
@@ -1127,31 +1106,7 @@ namespace AIPetDesktop.Shell.WebInterop
         /// </summary>
         public string SetChatInfo(string data)
         {
-            try
-            {
-                var info = JsonNode.Parse(data)?["info"];
-                if (info == null)
-                {
-                    return JsonSerializer.Serialize(new
-                    {
-                        success = false,
-                        message = "数据为空"
-                    });
-                }
-                UserState.ChatInfo = info;
-                return JsonSerializer.Serialize(new
-                {
-                    success = true
-                });
-            }
-            catch (Exception ex)
-            {
-                return JsonSerializer.Serialize(new
-                {
-                    success = false,
-                    message = ex.ToString()
-                });
-            }
+            return KeepPageInfo(data, info => UserState.ChatInfo = info);
         }
 
         /// <summary>
@@ -1183,6 +1138,14 @@ namespace AIPetDesktop.Shell.WebInterop
         /// </summary>
         public string SetStatusInfo(string data)
         {
+            return KeepPageInfo(data, info => UserState.StatusInfo = info);
+        }
+
+        /// <summary>
+        /// Keeps the request's "info" (the page's chat or status info); success false without it.
+        /// </summary>
+        private static string KeepPageInfo(string data, Action<JsonNode> keep)
+        {
             try
             {
                 var info = JsonNode.Parse(data)?["info"];
@@ -1194,7 +1157,7 @@ namespace AIPetDesktop.Shell.WebInterop
                         message = "数据为空"
                     });
                 }
-                UserState.StatusInfo = info;
+                keep(info);
                 return JsonSerializer.Serialize(new
                 {
                     success = true
@@ -1395,7 +1358,7 @@ namespace AIPetDesktop.Shell.WebInterop
             {
                 // The update address answers {"version": "x.y.z", "downloadUrl": "..."} for the
                 // channel and version in the common headers.
-                var latest = await GetFromBackendAsync(ProductConfig.UpdateCheckUrl);
+                var latest = await BackendClient.GetJsonAsync(ProductConfig.UpdateCheckUrl);
                 var latestVersion = latest?["version"]?.GetValue<string>() ?? "";
                 var downloadUrl = latest?["downloadUrl"]?.GetValue<string>() ?? "";
                 var currentVersion = AppContext.AppVersion;

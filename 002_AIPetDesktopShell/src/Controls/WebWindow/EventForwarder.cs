@@ -1,8 +1,8 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using AIPetDesktop.Domain.Shared;
 using AIPetDesktop.Shell.WindowManagement;
+using static AIPetDesktop.Infrastructure.Win32.Win32API;
 
 namespace AIPetDesktop.Shell.Controls.WebWindow
 {
@@ -65,18 +65,6 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
             }
             return result;
         }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
-
-        [DllImport("user32.dll")]
-        private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
     }
 
     public class BoundaryCheckResult

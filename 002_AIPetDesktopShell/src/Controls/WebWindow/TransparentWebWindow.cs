@@ -11,6 +11,7 @@ using Microsoft.Web.WebView2.Wpf;
 using AIPetDesktop.Domain.Shared;
 using AIPetDesktop.Shell.WindowManagement;
 using AppContext = AIPetDesktop.Domain.Shared.AppContext;
+using static AIPetDesktop.Infrastructure.Win32.Win32API;
 
 namespace AIPetDesktop.Shell.Controls.WebWindow
 {
@@ -215,18 +216,6 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
             }
             return ExtCreateRegion(IntPtr.Zero, (uint)(data.Length * sizeof(int)), data);
         }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
-
-        [DllImport("user32.dll")]
-        private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
 
         [DllImport("user32.dll")]
         private static extern int SetWindowRgn(IntPtr hWnd, IntPtr hRgn, bool bRedraw);

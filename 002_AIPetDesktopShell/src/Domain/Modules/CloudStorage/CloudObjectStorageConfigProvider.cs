@@ -1,9 +1,8 @@
-using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AIPetDesktop.Domain.Const;
+using AIPetDesktop.Domain.Shared;
 using AIPetDesktop.Infrastructure.CloudObjectStorage;
-using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Domain.Modules.CloudStorage
 {
@@ -16,19 +15,9 @@ namespace AIPetDesktop.Domain.Modules.CloudStorage
     /// </summary>
     public class CloudObjectStorageConfigProvider : ICloudObjectStorageConfigProvider
     {
-        private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-
         public async Task<CloudObjectStorageConfig> GetCloudObjectStorageConfig()
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, ProductConfig.CloudStorageCredentialUrl);
-            foreach (var header in AppContext.GetCommonHeader())
-            {
-                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-            }
-            using var response = await httpClient.SendAsync(request);
-            response.EnsureSuccessStatusCode();
-
-            var reply = JsonNode.Parse(await response.Content.ReadAsStringAsync());
+            var reply = await BackendClient.GetJsonAsync(ProductConfig.CloudStorageCredentialUrl);
             var code = reply?["code"]?.GetValue<int>();
             if (code != 0)
             {

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using AIPetDesktop.Domain.Jobs.VisibleApplication;
 using AIPetDesktop.Domain.Modules.WebInterop;
 using Microsoft.Extensions.Logging;
+using static AIPetDesktop.Infrastructure.Win32.Win32API;
 
 namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
 {
@@ -202,26 +203,11 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
 
         #region Native Methods
         [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
         private struct POINT
         {
             public int X;
             public int Y;
         }
-
-        [DllImport("user32.dll")]
-        private static extern bool IsWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsIconic(IntPtr hWnd);
 
         [DllImport("user32.dll")]
         private static extern bool GetClientRect(IntPtr hWnd, out RECT lpRect);

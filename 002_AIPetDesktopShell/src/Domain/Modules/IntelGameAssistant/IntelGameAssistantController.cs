@@ -2,6 +2,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using AIPetDesktop.Domain.Const;
+using AIPetDesktop.Domain.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -45,7 +46,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         /// </summary>
         public async Task<object> HandleScenesCloudData()
         {
-            var list = await IntelSdkManager.GetBackendJson(ProductConfig.IntelScenePackagesUrl, CancellationToken.None) as JsonArray
+            var list = await BackendClient.GetJsonAsync(ProductConfig.IntelScenePackagesUrl) as JsonArray
                 ?? throw new InvalidOperationException("数据包列表格式错误");
             var catalog = new Dictionary<string, ScenePackage>();
             var result = new JsonArray();

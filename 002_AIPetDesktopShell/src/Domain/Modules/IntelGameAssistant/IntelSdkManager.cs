@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using AIPetDesktop.Domain.Const;
+using AIPetDesktop.Domain.Shared;
 using Microsoft.Extensions.Logging;
 using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
@@ -55,7 +56,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         /// </summary>
         public async Task<(int sdkStatus, long sdkDirectorySize, string downloadVersion, bool installFinished)> CheckSdkStatus(CancellationToken ctk)
         {
-            var info = await GetBackendJson(ProductConfig.IntelSdkInfoUrl, ctk);
+            var info = await BackendClient.GetJsonAsync(ProductConfig.IntelSdkInfoUrl, ctk);
             var downloadVersion = info?["version"]?.ToString() ?? "";
             var installedVersion = File.Exists(InstalledVersionFile) ? (await File.ReadAllTextAsync(InstalledVersionFile, ctk)).Trim() : null;
 
@@ -92,7 +93,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
             var zipPath = Path.Combine(AppContext.DataPath, "IntelSdk.download.zip");
             try
             {
-                var info = await GetBackendJson(ProductConfig.IntelSdkInfoUrl, cts.Token);
+                var info = await BackendClient.GetJsonAsync(ProductConfig.IntelSdkInfoUrl, cts.Token);
                 var version = info?["version"]?.ToString();
                 var url = info?["url"]?.ToString();
                 if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(url))
@@ -178,19 +179,6 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                 }
             });
             logger.LogInformation("Intel AI SDK 已卸载");
-        }
-
-        /// <summary>Reads a backend address (sent with the common headers) as JSON.</summary>
-        internal static async Task<JsonNode?> GetBackendJson(string url, CancellationToken ctk)
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            foreach (var header in AppContext.GetCommonHeader())
-            {
-                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
-            }
-            using var response = await HttpClient.SendAsync(request, ctk);
-            response.EnsureSuccessStatusCode();
-            return JsonNode.Parse(await response.Content.ReadAsStringAsync(ctk));
         }
 
         /// <summary>
