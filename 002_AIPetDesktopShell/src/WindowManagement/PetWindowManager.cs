@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Shared;
 using Microsoft.Extensions.Logging;
@@ -132,21 +130,14 @@ namespace AIPetDesktop.Shell.WindowManagement
                 width = config.Width;
                 height = config.Height;
             }
-            var hwnd = new WindowInteropHelper(window).EnsureHandle();
-            var area = System.Windows.Forms.Screen.FromHandle(hwnd).WorkingArea;
-            // The working area is in physical pixels, the window's size and place in WPF units.
-            var dpi = VisualTreeHelper.GetDpi(window);
-            var areaLeft = area.Left / dpi.DpiScaleX;
-            var areaTop = area.Top / dpi.DpiScaleY;
-            var areaRight = area.Right / dpi.DpiScaleX;
-            var areaBottom = area.Bottom / dpi.DpiScaleY;
+            var area = window.GetWorkingAreaInDips();
 
             window.Width = width;
             window.Height = height;
-            window.Left = Math.Max(areaLeft, areaRight - width - EdgeMargin);
+            window.Left = Math.Max(area.Left, area.Right - width - EdgeMargin);
             window.Top = suspended
-                ? Math.Max(areaTop, areaTop + (areaBottom - areaTop) * 2 / 3 - height / 2)
-                : Math.Max(areaTop, areaBottom - height - EdgeMargin);
+                ? Math.Max(area.Top, area.Top + area.Height * 2 / 3 - height / 2)
+                : Math.Max(area.Top, area.Bottom - height - EdgeMargin);
         }
     }
 }

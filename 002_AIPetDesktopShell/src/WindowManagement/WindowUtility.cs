@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media;
 
 namespace AIPetDesktop.Shell.WindowManagement
 {
@@ -18,6 +20,17 @@ namespace AIPetDesktop.Shell.WindowManagement
             window.Topmost = true;
             window.Topmost = topmost;
             window.Activate();
+        }
+
+        /// <summary>
+        /// The working area of the window's screen in WPF units (the screen gives physical
+        /// pixels, the window's size and place are in WPF units). Runs on the UI thread.
+        /// </summary>
+        public static Rect GetWorkingAreaInDips(this Window window)
+        {
+            var area = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(window).EnsureHandle()).WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(window);
+            return new Rect(area.Left / dpi.DpiScaleX, area.Top / dpi.DpiScaleY, area.Width / dpi.DpiScaleX, area.Height / dpi.DpiScaleY);
         }
     }
 }

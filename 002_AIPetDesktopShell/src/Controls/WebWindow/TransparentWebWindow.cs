@@ -31,8 +31,6 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
 
         private readonly WebView2 _webView = new WebView2 { DefaultBackgroundColor = System.Drawing.Color.Transparent };
 
-        private readonly ILogger? _logger = AppContext.ServiceProvider.GetService<ILogger<TransparentWebWindow>>();
-
         /// <summary>The alpha of the page's last image, one byte per pixel, row by row; null until the page sends one.</summary>
         private byte[]? _hitTestAlpha;
         private int _hitTestWidth;
@@ -79,25 +77,19 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
                 {
                     return;
                 }
-                // The working area is in physical pixels, Left/Top/Width/Height in WPF units.
-                var dpi = VisualTreeHelper.GetDpi(this);
-                var area = System.Windows.Forms.Screen.FromHandle(hwnd).WorkingArea;
-                var areaLeft = area.Left / dpi.DpiScaleX;
-                var areaTop = area.Top / dpi.DpiScaleY;
-                var areaRight = area.Right / dpi.DpiScaleX;
-                var areaBottom = area.Bottom / dpi.DpiScaleY;
+                var area = this.GetWorkingAreaInDips();
                 // Width/Height are read rather than ActualWidth/ActualHeight, which only follow
                 // after the next layout pass, so a check right after a resize sees the new size.
                 var width = double.IsNaN(Width) ? ActualWidth : Width;
                 var height = double.IsNaN(Height) ? ActualHeight : Height;
                 // A window larger than the working area keeps its left and top edges inside.
-                var left = Math.Max(areaLeft, Math.Min(Left, areaRight - width));
-                var top = Math.Max(areaTop, Math.Min(Top, areaBottom - height));
+                var left = Math.Max(area.Left, Math.Min(Left, area.Right - width));
+                var top = Math.Max(area.Top, Math.Min(Top, area.Bottom - height));
                 if (left == Left && top == Top)
                 {
                     return;
                 }
-                _logger?.LogInformation("边界检测({0}): 窗口移回工作区 ({1},{2}) -> ({3},{4})", reason, Left, Top, left, top);
+                Logger?.LogInformation("边界检测({0}): 窗口移回工作区 ({1},{2}) -> ({3},{4})", reason, Left, Top, left, top);
                 Left = left;
                 Top = top;
             });
@@ -188,7 +180,7 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
             if (SetWindowRgn(hwnd, region, true) == 0)
             {
                 DeleteObject(region);
-                _logger?.LogWarning("设置窗口点击穿透区域失败 {0}", WindowType);
+                Logger?.LogWarning("设置窗口点击穿透区域失败 {0}", WindowType);
             }
         }
 

@@ -22,13 +22,13 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
         public static readonly string WebRoot = Path.Combine(System.AppContext.BaseDirectory, "Assets", "Web");
 
         private static Task<CoreWebView2Environment>? _environment;
-        private readonly ILogger? _logger;
+        protected readonly ILogger? Logger;
         private string? _pendingSource;
 
         protected WebWindowBase(WindowType windowType, ILogger? logger)
         {
             WindowType = windowType;
-            _logger = logger;
+            Logger = logger;
         }
 
         public WindowType WindowType { get; }
@@ -74,7 +74,7 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
         {
             if (!e.IsSuccess)
             {
-                _logger?.LogError(e.InitializationException, "WebView2 初始化失败 {0}", WindowType);
+                Logger?.LogError(e.InitializationException, "WebView2 初始化失败 {0}", WindowType);
                 return;
             }
             var core = WebView.CoreWebView2;
@@ -92,7 +92,7 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
         {
             if (!e.IsSuccess)
             {
-                _logger?.LogWarning("页面加载失败 {0}: {1}", WindowType, e.WebErrorStatus);
+                Logger?.LogWarning("页面加载失败 {0}: {1}", WindowType, e.WebErrorStatus);
             }
         }
 
