@@ -27,7 +27,7 @@ public partial class ActivityCenterWindow : WebWindowBase
         // unobserved.
         WebView.CoreWebView2InitializationCompleted += OnWebViewCoreWebView2InitializationCompleted;
         WebView.NavigationCompleted += OnNavigationCompleted;
-        // Blocks the constructor until the WebView2 core is ready.
+        // Starts making the WebView2 core, which is ready once the window is shown.
         InitWebviewAsync().Await();
 
         // Only the "doudou" business line gets its own logo; every other value falls back to the

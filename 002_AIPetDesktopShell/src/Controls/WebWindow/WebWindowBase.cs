@@ -61,7 +61,8 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
 
         /// <summary>
         /// Creates the WebView2 core in the shared environment (user data under the data folder).
-        /// The window gets its handle first, since the core is made inside it.
+        /// The window gets its handle at once (its hotkeys are registered on it); the control
+        /// makes the core only once the window is shown, and the page is navigated then.
         /// </summary>
         protected async Task InitWebviewAsync()
         {
@@ -96,10 +97,10 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
             }
         }
 
-        /// <summary>Runs the script in the page and returns its result as JSON.</summary>
+        /// <summary>Runs the script in the page and returns its result as JSON; throws before the page's core exists.</summary>
         public Task<string> CallWebMethodAsync(string js)
         {
-            return Dispatcher.InvokeAsync(() => WebView.CoreWebView2.ExecuteScriptAsync(js)).Task.Unwrap();
+            return Dispatcher.InvokeAsync(() => (WebView.CoreWebView2 ?? throw new InvalidOperationException("WebView2 未初始化")).ExecuteScriptAsync(js)).Task.Unwrap();
         }
 
         public Task PostWebMessageAsJsonAsync(string json)

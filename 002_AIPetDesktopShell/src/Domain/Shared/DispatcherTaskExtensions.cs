@@ -1,22 +1,24 @@
-using System.Windows.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace AIPetDesktop.Domain.Shared
 {
     public static class DispatcherTaskExtensions
     {
         /// <summary>
-        /// Waits for the task while the current thread's dispatcher keeps pumping, so work the
-        /// task posts back to this (UI) thread still runs. Rethrows the task's exception.
+        /// Lets the task run on without blocking the caller (a constructor cannot await it); its
+        /// failure is written to the log.
         /// </summary>
-        public static void Await(this Task task)
+        public static async void Await(this Task task)
         {
-            if (!task.IsCompleted)
+            try
             {
-                var frame = new DispatcherFrame();
-                task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
-                Dispatcher.PushFrame(frame);
+                await task;
             }
-            task.GetAwaiter().GetResult();
+            catch (Exception ex)
+            {
+                AppContext.ServiceProvider?.GetService<ILoggerFactory>()?.CreateLogger(nameof(DispatcherTaskExtensions)).LogError(ex, "后台任务失败");
+            }
         }
     }
 }
