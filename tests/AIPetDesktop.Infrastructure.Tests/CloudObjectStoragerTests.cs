@@ -69,6 +69,33 @@ public sealed class CloudObjectStoragerTests : IDisposable
     }
 
     [Fact]
+    public async Task An_upload_retried_after_a_partial_read_stores_the_whole_content()
+    {
+        var storager = NewStorager();
+
+        var put = await storager.UploadAsync("broken.bin", new BreaksOnceStream(Encoding.UTF8.GetBytes("the whole picture")), CancellationToken.None);
+
+        Assert.NotNull(put);
+        Assert.Equal("the whole picture", File.ReadAllText(Path.Combine(_storage.Root, "bucket", "broken.bin")));
+    }
+
+    /// <summary>Gives its content four bytes a read; the second read of all throws once.</summary>
+    private sealed class BreaksOnceStream(byte[] content) : MemoryStream(content)
+    {
+        private bool _broken;
+
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        {
+            if (!_broken && Position > 0)
+            {
+                _broken = true;
+                throw new IOException("connection reset");
+            }
+            return base.ReadAsync(buffer[..Math.Min(buffer.Length, 4)], ct);
+        }
+    }
+
+    [Fact]
     public async Task A_failing_upload_is_tried_maxRetry_times_and_reports_one_failure()
     {
         var storager = NewStorager();

@@ -61,11 +61,12 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
         }
 
         /// <summary>
-        /// The whole retry loop runs on a pool thread. Each attempt uploads the same content
-        /// stream, which is not rewound between attempts.
+        /// The whole retry loop runs on a pool thread. A seekable content stream is rewound to
+        /// where it started before each attempt, so a retry uploads the whole content again.
         /// </summary>
         public async Task<PutObjectOutput> UploadAsync(string objectKey, Stream content, CancellationToken ctk, int maxRetry = 3, string callerFuncName = "UploadAsync", Dictionary<string, string> meta = null, string bucket = null)
         {
+            var contentStart = content.CanSeek ? content.Position : 0;
             return await Task.Run(async () =>
             {
                 return await DoTosWorkWithRetry(callerFuncName, objectKey, async () =>
@@ -75,6 +76,10 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                     if (_client == null)
                     {
                         return null;
+                    }
+                    if (content.CanSeek)
+                    {
+                        content.Position = contentStart;
                     }
 
                     var uploadStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -323,14 +323,13 @@ namespace AIPetDesktop.Shell.Services
                     // 重新注册快捷键
                     var multimediaType = Domain.Shared.WindowType.Multimedia;
                     var oldWindow = SingletonBase<WindowManager>.Instance.GetActiveWindow(multimediaType);
+                    // 初始化配置
+                    InitializeModelWindowShortcuts();
                     // With no active Multimedia window there is nothing to re-register. The new
-                    // settings are picked up the next time RegisterWindowShortcuts runs with a
-                    // fresh profile.
+                    // profile is registered the next time a Multimedia window opens.
                     if (oldWindow is null) return;
                     // 注销旧快捷键
                     UnregisterWindowShortcuts((int)multimediaType, oldWindow);
-                    // 初始化配置
-                    InitializeModelWindowShortcuts();
                     // 重新注册
                     RegisterWindowShortcuts((int)multimediaType, (int)multimediaType, oldWindow);
                 }

@@ -343,7 +343,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // The handler expects info.event_list to be a JSON array of numeric scene ids, for
                 // example [12, 15].
                 JsonNode? eventList = JsonNode.Parse(data)?["info"]?["event_list"];
-                List<long>? scenesIdList = JsonSerializer.Deserialize<List<long>>(eventList ?? "[]");
+                List<long>? scenesIdList = JsonSerializer.Deserialize<List<long>>(eventList ?? new JsonArray());
                 // An empty list is rejected before any scene is touched.
                 if (scenesIdList == null || scenesIdList.Count == 0)
                 {
@@ -385,7 +385,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // This uses the same event_list format as BackToDraftMarkup: a JSON array of
                 // numeric ids.
                 JsonNode? eventList = JsonNode.Parse(data)?["info"]?["event_list"];
-                List<long>? scenesIdList = JsonSerializer.Deserialize<List<long>>(eventList ?? "[]");
+                List<long>? scenesIdList = JsonSerializer.Deserialize<List<long>>(eventList ?? new JsonArray());
                 if (scenesIdList == null || scenesIdList.Count() == 0)
                 {
                     logger.LogError("DeleteGameMarkup Error: 参数错误");

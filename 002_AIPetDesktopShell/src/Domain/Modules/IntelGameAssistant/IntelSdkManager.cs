@@ -43,8 +43,11 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         /// <summary>Where the SDK (the Intel AI runtime) is installed.</summary>
         public static string SdkDirectory => Path.Combine(AppContext.DataPath, "IntelSdk");
 
-        /// <summary>The runtime's scene folder: deployed scenes are handed to the runtime here.</summary>
-        public static string SceneDirectory => Path.Combine(SdkDirectory, "scenes");
+        /// <summary>
+        /// The runtime's scene folder: deployed scenes are handed to the runtime here. It lies
+        /// outside SdkDirectory, so an uninstall leaves the deployed scenes the database lists.
+        /// </summary>
+        public static string SceneDirectory => Path.Combine(AppContext.DataPath, "IntelScenes");
 
         /// <summary>Holds the installed version; written only after the SDK is fully unpacked.</summary>
         internal static string InstalledVersionFile => Path.Combine(SdkDirectory, "sdk.version");
@@ -76,7 +79,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
 
         /// <summary>
         /// Downloads the offered SDK zip (progress 0..90), stops the runtime, unpacks it into
-        /// SdkDirectory (scenes already there are kept) and writes the installed version (100).
+        /// SdkDirectory and writes the installed version (100).
         /// Throws when cancelled by CancelSdkDownloading or when any step fails.
         /// </summary>
         public async Task DownloadSdk(Action<double> progress)
@@ -161,8 +164,8 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         }
 
         /// <summary>
-        /// Stops the runtime, cancels a running SDK download, then deletes SdkDirectory (with its
-        /// scenes) and the installed scene data packages.
+        /// Stops the runtime, cancels a running SDK download, then deletes SdkDirectory and the
+        /// installed scene data packages; the deployed scenes stay.
         /// </summary>
         public async Task DeleteSdkAndData()
         {
