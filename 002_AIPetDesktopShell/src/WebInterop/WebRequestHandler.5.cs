@@ -95,8 +95,8 @@ namespace AIPetDesktop.Shell.WebInterop
                         }.ToString());
                     }
 
-                    // A live2d result may carry a null path; it is made empty here before
-                    // StartsWith and serialization use it.
+                    // The path is never null here (a failed or missing model gives ""); made
+                    // sure of before StartsWith and serialization use it.
                     modelPath ??= "";
 
                     if (changePosition?.GetValue<string>() == "login-init")

@@ -1,7 +1,9 @@
 using System.Windows;
+using AIPetDesktop.Domain.EventBus;
 using AIPetDesktop.Domain.Modules;
 using AIPetDesktop.Domain.Shared;
 using Microsoft.Extensions.Logging;
+using Prism.Events;
 
 namespace AIPetDesktop.Shell.WindowManagement
 {
@@ -29,10 +31,19 @@ namespace AIPetDesktop.Shell.WindowManagement
         /// </summary>
         private bool? _isSuspendedBallMode;
 
-        public PetWindowManager(ISettingsService settingsService, ILogger<PetWindowManager> logger)
+        public PetWindowManager(ISettingsService settingsService, ILogger<PetWindowManager> logger, IEventAggregator eventAggregator)
         {
             _settingsService = settingsService;
             _logger = logger;
+            // The mode follows each write of petDisplayMode (as login-init's on the first start); a
+            // switch request has already taken the mode it writes, so nothing changes again then.
+            eventAggregator.GetEvent<SettingChanedEvent>().Subscribe(entry =>
+            {
+                if (entry.Key == "petDisplayMode")
+                {
+                    SetSuspendedBallMode(entry.Value?.ToString() == SuspendedModeName);
+                }
+            });
         }
 
         /// <summary>True in suspended-ball mode.</summary>

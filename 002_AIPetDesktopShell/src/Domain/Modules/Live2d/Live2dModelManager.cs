@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using AIPetDesktop.Infrastructure.Lock;
 using Microsoft.Extensions.Logging;
-using AppContext = AIPetDesktop.Domain.Shared.AppContext;
 
 namespace AIPetDesktop.Domain.Modules.Live2d
 {
@@ -28,12 +27,15 @@ namespace AIPetDesktop.Domain.Modules.Live2d
             _logger = logger;
         }
 
-        /// <summary>The folder of the unpacked model packages, one sub-folder per package MD5.</summary>
-        private static string ModelsDirectory => Path.Combine(AppContext.DataPath, "Live2dModels");
+        /// <summary>
+        /// The folder of the unpacked model packages, one sub-folder per package MD5; it lies in
+        /// the web folder, so the pages load the models from their own host.
+        /// </summary>
+        private static string ModelsDirectory => Path.Combine(System.AppContext.BaseDirectory, "Assets", "Web", "Live2dModels");
 
         /// <summary>
         /// Downloads the model package (a zip) from the url, checks it against the MD5, unpacks it
-        /// under the data folder and gives the path of its model file (*.model3.json). A package
+        /// under the web folder and gives the path of its model file (*.model3.json). A package
         /// already unpacked with that MD5 is used without downloading. On failure IsSuccess is
         /// false and invalidation tells why.
         /// </summary>
