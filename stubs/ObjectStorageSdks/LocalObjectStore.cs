@@ -1,8 +1,7 @@
 // Stand-in: the storage that both object-storage SDK stand-ins in this folder work on. A local
 // folder stands for the cloud: the endpoint names the folder, a bucket is a sub-folder, an object
-// a file, its metadata a JSON file under ".metadata/<bucket>/". ETag = MD5 of the content.
+// a file. ETag = MD5 of the content.
 using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace ObjectStorageSdks
 {
@@ -12,11 +11,11 @@ namespace ObjectStorageSdks
 
         public LocalObjectStore(string endpoint)
         {
-            _root = Path.GetFullPath(endpoint.StartsWith("file://") ? new Uri(endpoint).LocalPath : endpoint);
+            _root = Path.GetFullPath(endpoint);
         }
 
         /// <summary>Stores the content; returns the error code, or null and the ETag.</summary>
-        public async Task<(string? error, string eTag)> PutAsync(string bucket, string key, Stream content, IDictionary<string, string>? metadata, CancellationToken ctk)
+        public async Task<(string? error, string eTag)> PutAsync(string bucket, string key, Stream content, CancellationToken ctk)
         {
             var bucketDir = Path.Combine(_root, bucket);
             if (!Directory.Exists(bucketDir))
@@ -32,10 +31,6 @@ namespace ObjectStorageSdks
                 await content.CopyToAsync(file, ctk);
             }
             File.Move(tmp, path, overwrite: true);
-
-            var metaPath = Path.Combine(_root, ".metadata", bucket, key + ".json");
-            Directory.CreateDirectory(Path.GetDirectoryName(metaPath)!);
-            await File.WriteAllTextAsync(metaPath, JsonSerializer.Serialize(metadata ?? new Dictionary<string, string>()), ctk);
             return (null, ETagOf(path));
         }
 

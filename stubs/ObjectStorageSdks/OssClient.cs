@@ -20,12 +20,12 @@ namespace Aliyun.OSS
             var requestId = LocalObjectStore.NewRequestId();
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ctk);
             timeout.CancelAfter(_timeoutMs);
-            var (error, eTag) = await _store.PutAsync(bucketName, key, content, userMetadata, timeout.Token);
+            var (error, eTag) = await _store.PutAsync(bucketName, key, content, timeout.Token);
             if (error != null)
             {
                 throw new OssException(error, requestId);
             }
-            return new PutObjectResult { ETag = eTag, RequestId = requestId };
+            return new PutObjectResult { ETag = eTag };
         }
 
         /// <summary>
@@ -46,7 +46,6 @@ namespace Aliyun.OSS
     public class PutObjectResult
     {
         public string ETag { get; set; }
-        public string RequestId { get; set; }
     }
 
     public class OssObject : IDisposable

@@ -21,12 +21,12 @@ namespace TOS
             var requestId = LocalObjectStore.NewRequestId();
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ctk);
             timeout.CancelAfter(_timeoutMs);
-            var (error, eTag) = await _store.PutAsync(bucket, key, content, meta, timeout.Token);
+            var (error, eTag) = await _store.PutAsync(bucket, key, content, timeout.Token);
             if (error != null)
             {
-                throw new TosServerException(error, requestId, 404);
+                throw new TosServerException(error, requestId);
             }
-            return new TosPutObjectResult { ETag = eTag, RequestID = requestId };
+            return new TosPutObjectResult { ETag = eTag };
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace TOS
             var (error, content, eTag) = _store.Get(bucket, key, ifNoneMatch);
             if (error != null)
             {
-                throw new TosServerException(error, requestId, error == "NotModified" ? 304 : 404);
+                throw new TosServerException(error, requestId);
             }
             return new TosObject { Content = content!, ETag = eTag };
         }
@@ -47,7 +47,6 @@ namespace TOS
     public class TosPutObjectResult
     {
         public string ETag { get; set; }
-        public string RequestID { get; set; }
     }
 
     public class TosObject : IDisposable
@@ -63,15 +62,13 @@ namespace TOS
 
     public class TosServerException : Exception
     {
-        public TosServerException(string code, string requestId, int statusCode) : base($"TOS error {statusCode} {code}")
+        public TosServerException(string code, string requestId) : base($"TOS error {code}")
         {
             Code = code;
             RequestID = requestId;
-            StatusCode = statusCode;
         }
 
         public string Code { get; }
         public string RequestID { get; }
-        public int StatusCode { get; }
     }
 }

@@ -6,14 +6,12 @@ namespace SensorsData.Analytics
     public class SensorsAnalytics
     {
         private readonly NewClientConsumer _consumer;
-        private readonly bool _enableTimeFree;
         private Dictionary<string, object> _superProperties = new Dictionary<string, object>();
 
-        /// <param name="enableTimeFree">When true, a "$time" DateTime property sets the record's time.</param>
+        /// <param name="enableTimeFree">Not used: each record takes the time it is made.</param>
         public SensorsAnalytics(NewClientConsumer consumer, bool enableTimeFree)
         {
             _consumer = consumer;
-            _enableTimeFree = enableTimeFree;
         }
 
         /// <summary>Properties added to every later track record.</summary>
@@ -67,16 +65,11 @@ namespace SensorsData.Analytics
                 throw new ArgumentException("distinct id is empty", nameof(distinctId));
             }
             var props = new Dictionary<string, object>(properties ?? new Dictionary<string, object>());
-            var time = DateTimeOffset.UtcNow;
-            if (props.Remove("$time", out var customTime) && _enableTimeFree && customTime is DateTime dt)
-            {
-                time = new DateTimeOffset(dt.ToUniversalTime());
-            }
             var record = new Dictionary<string, object>
             {
                 ["type"] = type,
                 ["distinct_id"] = distinctId,
-                ["time"] = time.ToUnixTimeMilliseconds(),
+                ["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 ["properties"] = props
             };
             if (eventName != null)

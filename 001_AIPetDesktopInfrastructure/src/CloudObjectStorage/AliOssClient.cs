@@ -19,7 +19,7 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
             try
             {
                 var result = await _client.PutObjectAsync(bucket, key, content, meta, ctk);
-                return new PutObjectOutput { ETag = result.ETag, RequestId = result.RequestId };
+                return new PutObjectOutput { ETag = result.ETag };
             }
             catch (OssException ex)
             {

@@ -16,7 +16,6 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
     public class PutObjectOutput
     {
         public string ETag { get; set; }
-        public string RequestId { get; set; }
     }
 
     public class GetObjectOutput : IDisposable

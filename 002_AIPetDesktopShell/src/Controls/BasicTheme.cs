@@ -1,6 +1,4 @@
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Media;
 using AIPetDesktop.Shell.Controls.WebWindow;
 using Brush = System.Windows.Media.Brush;
@@ -19,18 +17,11 @@ namespace AIPetDesktop.Shell.Controls
         /// <summary>Application resource: text and glyphs on the windows.</summary>
         public const string WindowForegroundKey = "WindowForegroundBrush";
 
-        private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
-
         private static readonly Color DarkBackground = Color.FromRgb(0x20, 0x20, 0x20);
 
         private static readonly Color LightBackground = Colors.White;
 
-        private static bool _isDark;
-
         private static bool _classHandlerRegistered;
-
-        [DllImport("dwmapi.dll")]
-        private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
 
         /// <summary>
         /// Switches the colour resources and every open window (and each window opened later)
@@ -38,7 +29,6 @@ namespace AIPetDesktop.Shell.Controls
         /// </summary>
         public static void SetBasicTheme(bool isDark)
         {
-            _isDark = isDark;
             var resources = Application.Current.Resources;
             resources[WindowBackgroundKey] = Frozen(new SolidColorBrush(isDark ? DarkBackground : LightBackground));
             resources[WindowForegroundKey] = Frozen(new SolidColorBrush(isDark ? Colors.White : Colors.Black));
@@ -55,9 +45,8 @@ namespace AIPetDesktop.Shell.Controls
         }
 
         /// <summary>
-        /// Gives the window the theme: background and text from the resources, the page's
-        /// background while it loads, and the title bar. The pet's transparent window keeps its
-        /// see-through look.
+        /// Gives the window the theme: background and text from the resources. The pet's
+        /// transparent window keeps its see-through look.
         /// </summary>
         private static void Apply(Window window)
         {
@@ -67,17 +56,6 @@ namespace AIPetDesktop.Shell.Controls
             }
             window.SetResourceReference(Window.BackgroundProperty, WindowBackgroundKey);
             window.SetResourceReference(Window.ForegroundProperty, WindowForegroundKey);
-            if (window is WebWindowBase webWindow)
-            {
-                var background = _isDark ? DarkBackground : LightBackground;
-                webWindow.WebView.DefaultBackgroundColor = System.Drawing.Color.FromArgb(background.R, background.G, background.B);
-            }
-            var handle = new WindowInteropHelper(window).Handle;
-            if (handle != IntPtr.Zero)
-            {
-                var useDarkMode = _isDark ? 1 : 0;
-                DwmSetWindowAttribute(handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref useDarkMode, sizeof(int));
-            }
         }
 
         private static Brush Frozen(Brush brush)

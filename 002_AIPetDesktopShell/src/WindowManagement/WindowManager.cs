@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Windows;
-using System.Windows.Interop;
 using AIPetDesktop.Domain.Const;
 using AIPetDesktop.Domain.Shared;
 using AIPetDesktop.Infrastructure.Singleton;
@@ -107,7 +106,7 @@ namespace AIPetDesktop.Shell.WindowManagement
 
         /// <summary>
         /// Keeps the window as the open one of its type until it closes, with the hotkeys of its
-        /// type's shortcut profile while it has a handle.
+        /// type's shortcut profile (a web window has its handle from its constructor on).
         /// </summary>
         private void Register(WindowType windowType, Window window)
         {
@@ -115,14 +114,7 @@ namespace AIPetDesktop.Shell.WindowManagement
             var hasShortcuts = ShortcutService.Instance.GetWindowProfile((int)windowType) != null;
             if (hasShortcuts)
             {
-                if (new WindowInteropHelper(window).Handle != IntPtr.Zero)
-                {
-                    ShortcutService.Instance.RegisterWindowShortcuts((int)windowType, (int)windowType, window);
-                }
-                else
-                {
-                    window.SourceInitialized += (_, _) => ShortcutService.Instance.RegisterWindowShortcuts((int)windowType, (int)windowType, window);
-                }
+                ShortcutService.Instance.RegisterWindowShortcuts((int)windowType, (int)windowType, window);
             }
             window.Closed += (_, _) =>
             {

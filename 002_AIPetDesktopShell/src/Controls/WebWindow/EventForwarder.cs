@@ -7,21 +7,19 @@ using static AIPetDesktop.Infrastructure.Win32.Win32API;
 namespace AIPetDesktop.Shell.Controls.WebWindow
 {
     /// <summary>
-    /// Watches a window for the pages of a window type; the boundary check measures how close
-    /// the pet window is to its screen's edges.
+    /// The boundary check: measures how close a window (by default the pet window) is to the
+    /// left and right edges of its screen.
     /// </summary>
     public class EventForwarder
     {
         /// <summary>Distance to a screen edge, in physical pixels, at or below which the edge counts as reached.</summary>
         private const int EdgeTriggerThreshold = 20;
 
-        private readonly WindowType _windowType;
         private readonly IntPtr _hwnd;
         private readonly Window? _window;
 
         public EventForwarder(WindowType windowType, IntPtr hwnd, Window? window)
         {
-            _windowType = windowType;
             _hwnd = hwnd;
             _window = window;
         }

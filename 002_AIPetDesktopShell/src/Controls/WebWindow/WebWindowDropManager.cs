@@ -64,8 +64,6 @@ namespace AIPetDesktop.Shell.Controls.WebWindow
                     core.WebMessageReceived += handler;
                     window.Closed += (_, _) => _windows.Remove(window);
                 }
-                // Drops from outside the WebView2 are allowed by default; made sure of here.
-                window.WebView.AllowExternalDrop = true;
                 _ = core.ExecuteScriptAsync(RegisterScript);
             });
         }

@@ -248,15 +248,12 @@ namespace AIPetDesktop.Domain.Modules
         }
 
         /// <summary>
-        /// The notification's own id as text (a string or a number), or null.
+        /// The notification's own id, or null when it has none as text (the page answers with the
+        /// id as text, so another one is given).
         /// </summary>
         private static string? GetId(JsonObject notification)
         {
-            if (notification["id"] is not JsonValue idValue)
-            {
-                return null;
-            }
-            return idValue.TryGetValue<string>(out var id) ? id : idValue.ToJsonString();
+            return notification["id"] is JsonValue idValue && idValue.TryGetValue<string>(out var id) ? id : null;
         }
 
         private sealed record QueuedNotification(string Id, JsonNode Notification, string Source, DateTime QueuedAt);

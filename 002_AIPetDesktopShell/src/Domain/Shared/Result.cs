@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace AIPetDesktop.Domain.Shared
 {
     /// <summary>
-    /// A reply to a page: {"success", "data", "message"}; a bool value is the success flag.
+    /// A reply to a page: {"success", "data", "message"}; the bool value is the success flag.
     /// </summary>
     public class Result<T>
     {
@@ -14,7 +14,7 @@ namespace AIPetDesktop.Domain.Shared
         }
 
         [JsonPropertyName("success")]
-        public bool Success => Data is bool ok ? ok : Data != null;
+        public bool Success => Data is true;
 
         [JsonPropertyName("data")]
         public T Data { get; }

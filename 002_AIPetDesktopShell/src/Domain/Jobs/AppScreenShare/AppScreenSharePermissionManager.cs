@@ -12,8 +12,7 @@ namespace AIPetDesktop.Domain.Jobs.AppScreenShare
     /// Which applications may be shared with the pet, per executable path.
     /// The permissions set are kept in appSharePermission.json in the data folder; an application
     /// never set is not shared (DefaultPermission), so nothing is shown to the pet before the user allows it.
-    /// Called from thread-pool threads: one lock guards the permissions and their file, and the
-    /// permissions in memory change only after the file has been written.
+    /// Called from thread-pool threads: one lock guards the permissions and their file.
     /// </summary>
     public class AppScreenSharePermissionManager
     {
@@ -50,10 +49,6 @@ namespace AIPetDesktop.Domain.Jobs.AppScreenShare
         /// </summary>
         public void SetAppSharePermission(string path, bool permission)
         {
-            if (string.IsNullOrWhiteSpace(path))
-            {
-                throw new ArgumentException("path is empty", nameof(path));
-            }
             var visible = GetVisibleApplications().GetAwaiter().GetResult();
             lock (_lock)
             {
@@ -61,11 +56,8 @@ namespace AIPetDesktop.Domain.Jobs.AppScreenShare
                 var name = permissions.TryGetValue(path, out var kept) ? kept.Name
                     : visible.FirstOrDefault(app => string.Equals(app.Path, path, StringComparison.OrdinalIgnoreCase))?.Name
                     ?? Path.GetFileNameWithoutExtension(path);
-                var next = new Dictionary<string, AppSharePermissionClass>(permissions, StringComparer.OrdinalIgnoreCase)
-                {
-                    [path] = new AppSharePermissionClass { Name = name, Path = path, Permission = permission },
-                };
-                SavePermissions(next);
+                permissions[path] = new AppSharePermissionClass { Name = name, Path = path, Permission = permission };
+                SavePermissions(permissions);
             }
         }
 
@@ -79,9 +71,13 @@ namespace AIPetDesktop.Domain.Jobs.AppScreenShare
                 var visible = GetVisibleApplications().GetAwaiter().GetResult();
                 lock (_lock)
                 {
-                    var next = GetKnownApplications(visible, LoadPermissions())
-                        .ToDictionary(app => app.Path, app => new AppSharePermissionClass { Name = app.Name, Path = app.Path, Permission = permission }, StringComparer.OrdinalIgnoreCase);
-                    SavePermissions(next);
+                    var permissions = LoadPermissions();
+                    foreach (var app in GetKnownApplications(visible, permissions))
+                    {
+                        app.Permission = permission;
+                        permissions[app.Path] = app;
+                    }
+                    SavePermissions(permissions);
                 }
                 return true;
             }
@@ -143,7 +139,7 @@ namespace AIPetDesktop.Domain.Jobs.AppScreenShare
                 try
                 {
                     var kept = JsonSerializer.Deserialize<List<AppSharePermissionClass>>(File.ReadAllText(_filePath)) ?? new();
-                    foreach (var app in kept.Where(app => !string.IsNullOrWhiteSpace(app?.Path)))
+                    foreach (var app in kept)
                     {
                         permissions[app.Path] = app;
                     }
@@ -158,12 +154,11 @@ namespace AIPetDesktop.Domain.Jobs.AppScreenShare
         }
 
         /// <summary>
-        /// Writes the permissions to the file, then makes them the current ones. Under the lock.
+        /// Writes the permissions to the file. Under the lock.
         /// </summary>
         private void SavePermissions(Dictionary<string, AppSharePermissionClass> permissions)
         {
             File.WriteAllText(_filePath, JsonSerializer.Serialize(permissions.Values.ToList()));
-            _permissions = permissions;
         }
 
         /// <summary>

@@ -135,13 +135,13 @@ namespace AIPetDesktop.Domain.Modules.GameLibrary
         }
 
         /// <summary>
-        /// A copy of one game's data, or null when the game is not in the library.
+        /// One game's data, or null when the game is not in the library.
         /// </summary>
         internal async Task<GameFrontData?> GetGameById(int gameId)
         {
             using (await _lock.LockAsync())
             {
-                return (await LoadGames()).TryGetValue(gameId, out var game) ? game.Copy() : null;
+                return (await LoadGames()).TryGetValue(gameId, out var game) ? game : null;
             }
         }
 
@@ -209,20 +209,6 @@ namespace AIPetDesktop.Domain.Modules.GameLibrary
             /// <summary>The default source, the one StartGame launches.</summary>
             [JsonPropertyName("source")]
             public string? Source { get; set; }
-
-            /// <summary>
-            /// A copy to hand out, so callers never share the dictionaries the library changes under its lock.
-            /// </summary>
-            internal GameFrontData Copy()
-            {
-                return new GameFrontData
-                {
-                    GameId = GameId,
-                    GamePath = new Dictionary<string, string>(GamePath),
-                    Arguments = new Dictionary<string, string>(Arguments),
-                    Source = Source,
-                };
-            }
         }
     }
 }

@@ -19,15 +19,11 @@ namespace AIPetDesktop.Domain.Modules.GameLibrary
         }
 
         /// <summary>
-        /// Removes these games from the library and saves it; false when the list is empty or none of them was in it.
+        /// Removes these games from the library and saves it; false when none of them was in it.
         /// </summary>
-        public static async Task<bool> RemoveByIdAsync(List<int> gameIds)
+        public static Task<bool> RemoveByIdAsync(List<int> gameIds)
         {
-            if (gameIds == null || gameIds.Count == 0)
-            {
-                return false;
-            }
-            return await Library.RemoveGames(gameIds);
+            return Library.RemoveGames(gameIds);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                 {
                     return;
                 }
-                DeleteCaptureFiles(pendingCapture);
+                GameMarkupPathHelper.DeleteImages(pendingCapture.ImagePath, pendingCapture.ThumbnailPath);
                 if (LastScreenshot == pendingCapture)
                 {
                     LastScreenshot = null;
@@ -107,7 +107,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
             {
                 if (pendingCapture != null)
                 {
-                    DeleteCaptureFiles(pendingCapture);
+                    GameMarkupPathHelper.DeleteImages(pendingCapture.ImagePath, pendingCapture.ThumbnailPath);
                 }
                 pendingCapture = capture;
                 LastScreenshot = capture;
@@ -188,17 +188,6 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                 graphics.DrawImage(bitmap, 0, 0, ThumbnailWidth, thumbnailHeight);
             }
             thumbnail.Save(thumbnailPath, ImageFormat.Png);
-        }
-
-        private static void DeleteCaptureFiles(MarkupCapture capture)
-        {
-            foreach (var file in new[] { capture.ImagePath, capture.ThumbnailPath })
-            {
-                if (File.Exists(file))
-                {
-                    File.Delete(file);
-                }
-            }
         }
 
         #region Native Methods

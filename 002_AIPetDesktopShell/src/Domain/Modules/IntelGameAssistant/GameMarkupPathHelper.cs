@@ -32,5 +32,17 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
             var segments = relative.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Select(Uri.EscapeDataString);
             return $"https://{ImageHost}/{string.Join('/', segments)}";
         }
+
+        /// <summary>Deletes a markup image and its thumbnail, where they exist.</summary>
+        public static void DeleteImages(string imagePath, string thumbnailPath)
+        {
+            foreach (var file in new[] { imagePath, thumbnailPath })
+            {
+                if (File.Exists(file))
+                {
+                    File.Delete(file);
+                }
+            }
+        }
     }
 }

@@ -22,8 +22,6 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         private const string MarkupImageFile = "scene.png";
         private const string MarkupDataFile = "scene.json";
 
-        private static ILogger MarkupLogger => AppContext.ServiceProvider.GetRequiredService<ILogger<IntelGameAssistantController>>();
-
         /// <summary>
         /// A scene with its images as web addresses; throws when there is no such scene.
         /// </summary>
@@ -75,13 +73,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                 }
                 RemoveMarkupSceneFromRuntime(id);
                 IntelGameAssistantDbRepository.DeleteScene(id);
-                foreach (var file in new[] { scene.GamePic, scene.GamePicThumbnail })
-                {
-                    if (File.Exists(file))
-                    {
-                        File.Delete(file);
-                    }
-                }
+                GameMarkupPathHelper.DeleteImages(scene.GamePic, scene.GamePicThumbnail);
                 return (true, "");
             });
         }
@@ -94,15 +86,11 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         {
             return Task.Run(() =>
             {
-                if (detailInfo == null || detailInfo.Id <= 0)
+                if (detailInfo == null)
                 {
                     return (false, "参数错误");
                 }
-                if (string.IsNullOrWhiteSpace(detailInfo.Name))
-                {
-                    return (false, "标注名称不能为空");
-                }
-                if (!IntelGameAssistantDbRepository.UpdateSceneInfo(detailInfo.Id, detailInfo.Name.Trim(), detailInfo.Description ?? ""))
+                if (!IntelGameAssistantDbRepository.UpdateSceneInfo(detailInfo.Id, detailInfo.Name ?? "", detailInfo.Description ?? ""))
                 {
                     return (false, $"标注{detailInfo.Id}不存在");
                 }
@@ -136,17 +124,17 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                     await UploadMarkupFile(storager, prefix + MarkupDataFile, data);
                 }
                 IntelGameAssistantDbRepository.UpdateState(scene.Id, GameSceneState.Shared);
-                MarkupLogger.LogInformation("标注{0}已分享", scene.Id);
+                Logger.LogInformation("标注{0}已分享", scene.Id);
                 yield return (i + 1) * 100 / scenes.Count;
             }
         }
 
         /// <summary>
-        /// Hands the scenes (every scene when ids is null) to the Intel runtime and marks drafts
+        /// Hands the scenes to the Intel runtime and marks drafts
         /// deployed; with needShare they are shared afterwards. Yields the progress up to 100
         /// (deploying fills the first half when sharing follows).
         /// </summary>
-        public async IAsyncEnumerable<int> Build(List<long>? ids, bool needShare)
+        public async IAsyncEnumerable<int> Build(List<long> ids, bool needShare)
         {
             var scenes = await Task.Run(() => LoadMarkupScenes(ids));
             var deploySpan = needShare ? 50 : 100;
@@ -158,7 +146,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                     WriteMarkupSceneToRuntime(scene);
                     IntelGameAssistantDbRepository.UpdateState(scene.Id, GameSceneState.Deployed, GameSceneState.Draft);
                 });
-                MarkupLogger.LogInformation("标注{0}已部署", scene.Id);
+                Logger.LogInformation("标注{0}已部署", scene.Id);
                 yield return (i + 1) * deploySpan / scenes.Count;
             }
             if (needShare)
@@ -171,17 +159,17 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         }
 
         /// <summary>
-        /// The scenes with the ids (every scene when null); throws when none is left or one is missing.
+        /// The scenes with the ids; throws when none is left or one is missing.
         /// </summary>
-        private static List<GameSceneDetailInfo> LoadMarkupScenes(List<long>? ids)
+        private static List<GameSceneDetailInfo> LoadMarkupScenes(List<long> ids)
         {
-            var scenes = IntelGameAssistantDbRepository.GetSceneDetails(ids?.Distinct().ToList());
+            var scenes = IntelGameAssistantDbRepository.GetSceneDetails(ids.Distinct().ToList());
             if (scenes.Count == 0)
             {
                 throw new Exception("没有可处理的标注");
             }
-            var missing = ids?.Except(scenes.Select(s => s.Id)).ToList();
-            if (missing?.Count > 0)
+            var missing = ids.Except(scenes.Select(s => s.Id)).ToList();
+            if (missing.Count > 0)
             {
                 throw new Exception($"标注不存在: {string.Join(",", missing)}");
             }

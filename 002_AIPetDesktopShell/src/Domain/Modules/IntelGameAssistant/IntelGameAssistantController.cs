@@ -35,7 +35,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         /// <summary>Where the scene data packages are installed, one folder per package name.</summary>
         public static string ScenePackageDirectory => Path.Combine(AppContext.DataPath, "IntelScenePackages");
 
-        private static ILogger PackageLogger => AppContext.ServiceProvider.GetRequiredService<ILogger<IntelGameAssistantController>>();
+        private static ILogger Logger => AppContext.ServiceProvider.GetRequiredService<ILogger<IntelGameAssistantController>>();
 
         /// <summary>True on an Intel Core Ultra processor, from the name Windows reports.</summary>
         public bool IsSupportedIntelUltraCPU => IsIntelUltraCpu.Value;
@@ -111,7 +111,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                 }
                 Directory.Delete(Path.Combine(ScenePackageDirectory, gameStorageName), true);
             }
-            PackageLogger.LogInformation($"数据包 {gameStorageName} 已卸载");
+            Logger.LogInformation($"数据包 {gameStorageName} 已卸载");
             return (true, "");
         }
 
@@ -158,11 +158,11 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                 try
                 {
                     await DownloadPackage(package, cts.Token);
-                    PackageLogger.LogInformation($"数据包 {package.Name} {package.Version} 安装完成");
+                    Logger.LogInformation($"数据包 {package.Name} {package.Version} 安装完成");
                 }
                 catch (Exception ex)
                 {
-                    PackageLogger.LogError(ex, $"数据包 {package.Name} 下载安装失败");
+                    Logger.LogError(ex, $"数据包 {package.Name} 下载安装失败");
                 }
                 finally
                 {

@@ -53,14 +53,10 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
         }
 
         /// <summary>
-        /// The scenes with the given ids (every scene when ids is null), the most recently changed first.
+        /// The scenes with the given ids, the most recently changed first.
         /// </summary>
-        public static List<GameSceneDetailInfo> GetSceneDetails(List<long>? ids)
+        public static List<GameSceneDetailInfo> GetSceneDetails(List<long> ids)
         {
-            if (ids == null)
-            {
-                return QueryScenes("", _ => { });
-            }
             if (ids.Count == 0)
             {
                 return new List<GameSceneDetailInfo>();
