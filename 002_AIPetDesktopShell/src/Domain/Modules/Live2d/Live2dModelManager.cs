@@ -31,7 +31,7 @@ namespace AIPetDesktop.Domain.Modules.Live2d
         /// The folder of the unpacked model packages, one sub-folder per package MD5; it lies in
         /// the web folder, so the pages load the models from their own host.
         /// </summary>
-        private static string ModelsDirectory => Path.Combine(System.AppContext.BaseDirectory, "Assets", "Web", "Live2dModels");
+        private static string ModelsDirectory => Path.Combine(Shell.Controls.WebWindow.WebWindowBase.WebRoot, "Live2dModels");
 
         /// <summary>
         /// Downloads the model package (a zip) from the url, checks it against the MD5, unpacks it
