@@ -12,7 +12,7 @@ public sealed class CloudObjectStoragerTests : IDisposable
     private readonly RecordingReporter _reporter = new();
     private readonly RecordingLogger<CloudObjectStorager> _logger = new();
 
-    private CloudObjectStorager NewStorager(LocalStorageConfig? storage = null) => new(_logger, storage ?? _storage, _reporter);
+    private CloudObjectStorager NewStorager(ICloudObjectStorageConfigProvider? storage = null) => new(_logger, storage ?? _storage, _reporter);
 
     public void Dispose() => _storage.Dispose();
 
@@ -93,6 +93,28 @@ public sealed class CloudObjectStoragerTests : IDisposable
             }
             return base.ReadAsync(buffer[..Math.Min(buffer.Length, 4)], ct);
         }
+    }
+
+    [Fact]
+    public async Task After_every_credential_fetch_failed_the_next_call_fetches_them_again()
+    {
+        var storager = NewStorager(new FailsFirst(_storage, failures: 3));
+
+        // Three failed fetches, 10 s apart, leave no client: the call gives null.
+        var first = await storager.UploadAsync("late.bin", new MemoryStream(new byte[] { 1 }), CancellationToken.None);
+        var second = await storager.UploadAsync("late.bin", new MemoryStream(new byte[] { 2 }), CancellationToken.None);
+
+        Assert.Null(first);
+        Assert.NotNull(second);
+        Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(_storage.Root, "bucket", "late.bin")));
+    }
+
+    /// <summary>Fails the first fetches of the credentials, as while the network is down.</summary>
+    private sealed class FailsFirst(LocalStorageConfig storage, int failures) : ICloudObjectStorageConfigProvider
+    {
+        public Task<CloudObjectStorageConfig> GetCloudObjectStorageConfig() => failures-- > 0
+            ? Task.FromException<CloudObjectStorageConfig>(new HttpRequestException("network is down"))
+            : storage.GetCloudObjectStorageConfig();
     }
 
     [Fact]

@@ -122,6 +122,23 @@ public sealed class SensorsDataReporterTests : IDisposable
     }
 
     [Fact]
+    public void A_failed_send_reaches_the_callers_failure_callback()
+    {
+        var closedUrl = _server.Url;
+        _server.Dispose();
+        var logFile = Path.GetTempFileName();
+        var callback = new FailedCallback();
+        var tracker = new SensorsDataTracker();
+        tracker.Init("device", closedUrl, callback, logFile, new Dictionary<string, object>());
+
+        tracker.TrackEvent("Lost", null);
+        tracker.Flush();
+
+        Assert.Contains(callback.Failures, f => f.Type == SensorsData.Analytics.FailedData.TYPE_SEND_ERROR);
+        File.Delete(logFile);
+    }
+
+    [Fact]
     public void Dispose_sends_what_waits_and_nothing_is_sent_after_it()
     {
         var reporter = NewReporter(_server.Url);

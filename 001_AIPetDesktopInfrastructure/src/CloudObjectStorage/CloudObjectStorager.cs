@@ -44,6 +44,11 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
             _cts?.Dispose();
             _cts = new CancellationTokenSource();
             await GetTOSKeys(_cts.Token);
+            // With no client after every fetch failed, the next Init fetches the credentials again.
+            if (_client == null)
+            {
+                initTsk = new Lazy<Task>(InitializeInternalAsync);
+            }
         }
 
         /// <summary>
@@ -293,8 +298,8 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
         /// <summary>
         /// Serialized by _tosKeyLock so a scheduled refresh and an expiry-triggered refresh cannot
         /// rebuild _client at the same time. Makes up to three attempts 10 seconds apart; if all
-        /// fail, _client keeps its earlier value, which is null before the first success, and
-        /// callers then return null or false.
+        /// fail, _client keeps its earlier value, which is null before the first success: callers
+        /// then return null or false, and the next Init fetches again.
         /// </summary>
         private async Task GetTOSKeys(CancellationToken ctk)
         {
@@ -375,11 +380,15 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
             // a superseded schedule does not trigger a refresh.
             task.ContinueWith(t =>
             {
-                _cts?.Cancel();
-                _cts?.Dispose();
-                _cts = new CancellationTokenSource();
+                // The old source is swapped out here alone, so a concurrent expiry never cancels it
+                // once it is disposed.
+                var cts = new CancellationTokenSource();
+                var token = cts.Token;
+                var old = Interlocked.Exchange(ref _cts, cts);
+                old?.Cancel();
+                old?.Dispose();
 
-                _ = GetTOSKeys(_cts.Token);
+                _ = GetTOSKeys(token);
             }, ctk);
         }
 
@@ -436,12 +445,16 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                     if (ex.ErrorCode == "SecurityTokenExpired" || ex.ErrorCode.Equals("ExpiredToken") || ex.Message.Contains("The provided token has expired") || ex.Message.Contains("The security token you provided has expired"))
                     {
                         // Cancelling the current source also cancels the scheduled background
-                        // refresh, so only the refresh started here remains active.
-                        _cts?.Cancel();
-                        _cts?.Dispose();
-                        _cts = new CancellationTokenSource();
+                        // refresh, so only the refresh started here remains active. The source is
+                        // swapped out by this caller alone, so concurrent expiries never cancel a
+                        // disposed one.
+                        var cts = new CancellationTokenSource();
+                        var token = cts.Token;
+                        var old = Interlocked.Exchange(ref _cts, cts);
+                        old?.Cancel();
+                        old?.Dispose();
 
-                        await GetTOSKeys(_cts.Token);
+                        await GetTOSKeys(token);
                     }
                 }
                 catch (Exception ex)

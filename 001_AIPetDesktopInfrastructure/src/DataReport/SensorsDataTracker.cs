@@ -31,9 +31,8 @@ namespace AIPetDesktop.Infrastructure.DataReport
             this.deviceId = deviceId;
             this.failCallBack = failCallBack;
 
-            // The failCallBack argument is not passed here; the consumer always gets a new
-            // OnFailedCallback.
-            var consumer = new NewClientConsumer(serverUrl, localLogFilePath, 10, 5 * 60 * 1000, new OnFailedCallback(), ScheduledStyle.NEW, 1000);
+            // The consumer reports failed sends to the caller's failCallBack.
+            var consumer = new NewClientConsumer(serverUrl, localLogFilePath, 10, 5 * 60 * 1000, failCallBack, ScheduledStyle.NEW, 1000);
 
             sa = new SensorsAnalytics(consumer, false);
 
@@ -253,14 +252,12 @@ namespace AIPetDesktop.Infrastructure.DataReport
             }
             else
             {
-                int counter = 0;
                 //  Spin 等待 有效使用 sa 方法的行为执行完成
                 var spin = new SpinWait();
-                // Waits at most 50 spins, so a long-running action may still be using sa when it
+                // Waits until every running action has finished, so none is still using sa when it
                 // is flushed and shut down.
-                while (Interlocked.Read(ref countDown) > 0 && counter < 50)
+                while (Interlocked.Read(ref countDown) > 0)
                 {
-                    counter++;
                     spin.SpinOnce();
                 }
 
