@@ -4,6 +4,7 @@ using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Shell.Controls;
 using AIPetDesktop.Shell.WindowManagement;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using NLog;
 using Prism.Events;
 using System;
@@ -32,6 +33,8 @@ namespace AIPetDesktop.Shell.Services
 
         // 快捷键ID到回调函数的映射
         private static Dictionary<int, Action> _hotKeyActions = new Dictionary<int, Action>();
+        // The message-pump handler of each id, detached when the id is unregistered.
+        private static Dictionary<int, ThreadMessageEventHandler> _messageHandlers = new Dictionary<int, ThreadMessageEventHandler>();
         private static int _currentId = 0;
 
         #region Native Methods
@@ -48,30 +51,40 @@ namespace AIPetDesktop.Shell.Services
         public static int RegisterHotKey(Window window, string keyGesture, Action callback)
         {
             var helper = new WindowInteropHelper(window);
-            var (modifiers, key) = ParseKeyGesture(keyGesture);
+            (uint modifiers, uint key) gesture;
+            try
+            {
+                gesture = ParseKeyGesture(keyGesture);
+            }
+            catch (ArgumentException)
+            {
+                // An unknown key name, or an empty part as in "ALT++X", rejects this gesture alone.
+                return -1;
+            }
             // Ids only ever increase and are never reused. A failed registration still uses up an
             // id, so ids can have gaps.
             int id = ++_currentId;
 
-            if (RegisterHotKey(helper.Handle, id, modifiers, key))
+            if (RegisterHotKey(helper.Handle, id, gesture.modifiers, gesture.key))
             {
                 _hotKeyActions[id] = callback;
-                // This handler is never removed, so each re-registration leaves another one
-                // attached to the thread's message pump.
-                ComponentDispatcher.ThreadPreprocessMessage += (ref MSG msg, ref bool handled) =>
+                // This handler is detached from the thread's message pump when its id is
+                // unregistered.
+                ThreadMessageEventHandler handler = (ref MSG msg, ref bool handled) =>
                 {
                     // 0x0312 is the Win32 WM_HOTKEY message, and wParam carries the id passed to
                     // RegisterHotKey. Every registration adds its own handler, and each handler
                     // only reacts to its own id.
                     if (msg.message == 0x0312 && (int)msg.wParam == id)
                     {
-                        // After UnregisterHotKey removes the id, this indexer throws
-                        // KeyNotFoundException if a matching message still arrives. The ?. only
-                        // guards against a null callback, not against a missing key.
+                        // The handler goes with its id, so the id is still in the map here. The ?.
+                        // guards against a null callback.
                         _hotKeyActions[id]?.Invoke();
                         handled = true;
                     }
                 };
+                ComponentDispatcher.ThreadPreprocessMessage += handler;
+                _messageHandlers[id] = handler;
                 return id;
             }
             // Callers treat anything not above zero as a failure, so -1 means the gesture was
@@ -87,6 +100,10 @@ namespace AIPetDesktop.Shell.Services
             var helper = new WindowInteropHelper(window);
             UnregisterHotKey(helper.Handle, id);
             _hotKeyActions.Remove(id);
+            if (_messageHandlers.Remove(id, out var handler))
+            {
+                ComponentDispatcher.ThreadPreprocessMessage -= handler;
+            }
         }
 
         /// <summary>
@@ -102,6 +119,11 @@ namespace AIPetDesktop.Shell.Services
                 UnregisterHotKey(helper.Handle, id);
             }
             _hotKeyActions.Clear();
+            foreach (var handler in _messageHandlers.Values)
+            {
+                ComponentDispatcher.ThreadPreprocessMessage -= handler;
+            }
+            _messageHandlers.Clear();
         }
 
         /// <summary>
@@ -122,6 +144,7 @@ namespace AIPetDesktop.Shell.Services
                 {
                     case "CTRL":
                     case "CONTROL":
+                    case "CMDORCTRL":
                         modifiers |= MOD_CONTROL;
                         break;
                     case "ALT":
@@ -130,10 +153,9 @@ namespace AIPetDesktop.Shell.Services
                     case "SHIFT":
                         modifiers |= MOD_SHIFT;
                         break;
-                    // "CMD" and "CMDORCTRL" map to the Windows key, not to Control.
+                    // "CMD" maps to the Windows key; "CMDORCTRL" is Control on Windows (above).
                     case "WIN":
                     case "CMD":
-                    case "CMDORCTRL":
                         modifiers |= MOD_WIN;
                         break;
                     default:
@@ -149,8 +171,8 @@ namespace AIPetDesktop.Shell.Services
                             var mappedKey = MapSymbolToKey(part.Trim());
                             // Names without a symbol mapping are parsed case-insensitively as
                             // System.Windows.Input.Key names, for example "F5" or "x". Enum.Parse
-                            // throws ArgumentException for an unknown name, and that exception
-                            // reaches the caller of RegisterHotKey.
+                            // throws ArgumentException for an unknown name, and RegisterHotKey then
+                            // rejects the gesture.
                             key = (uint)KeyInterop.VirtualKeyFromKey((Key)Enum.Parse(typeof(Key), mappedKey, true));
                         }
                         break;
@@ -275,9 +297,10 @@ namespace AIPetDesktop.Shell.Services
                 await config.Handler(windowId, window);
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handler exceptions are swallowed here, so the hot-key callback never sees them.
+                // Handler exceptions are logged here, so the hot-key callback never sees them.
+                AppContext.ServiceProvider?.GetService<ILogger<ShortcutService>>()?.LogError(ex, "快捷键执行失败 {0}", config.Key);
                 return false;
             }
         }

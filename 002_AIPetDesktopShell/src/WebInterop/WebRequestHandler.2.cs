@@ -94,7 +94,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 JsonNode? reportParams = jsonNode?["data"]?["reportParams"];
                 if (string.IsNullOrEmpty(eventName) || reportParams == null)
                 {
-                    return JsonSerializer.Serialize(new { state = true, message = "json格式不正确" });
+                    return JsonSerializer.Serialize(new { state = false, message = "json格式不正确" });
                 }
                 // GetRequiredService throws when the service is not registered. The null check
                 // below only covers the case where ServiceProvider itself is null.

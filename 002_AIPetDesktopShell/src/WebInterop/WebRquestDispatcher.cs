@@ -521,14 +521,26 @@ namespace AIPetDesktop.Shell.WebInterop
             if ((needNotifyWnds == null ||
                 needNotifyWnds.Count() == 0))
                 return false;
-            // Posting to WebView2 needs the UI thread. The async lambda is not awaited, so true is
-            // returned before every window has received the message.
-            Application.Current.Dispatcher.Invoke(async () =>
+            // Posting to WebView2 needs the UI thread, so each window gets the message there before
+            // this returns. A window that can't take it (closing, or its WebView2 not made yet) is
+            // logged and makes the result false; the other windows still get it.
+            return Application.Current.Dispatcher.Invoke(() =>
             {
+                var posted = true;
                 foreach (var wnd in needNotifyWnds)
-                    await wnd.PostWebMessageAsJsonAsync(msg);
+                {
+                    try
+                    {
+                        (wnd.WebView.CoreWebView2 ?? throw new InvalidOperationException("WebView2 未初始化")).PostWebMessageAsJson(msg);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.LogError(ex, "向窗口发送消息失败 {0}", wnd.WindowType);
+                        posted = false;
+                    }
+                }
+                return posted;
             });
-            return true;
         }
 
         public string GetHost()
