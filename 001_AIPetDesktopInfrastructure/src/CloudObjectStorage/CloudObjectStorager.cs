@@ -40,10 +40,7 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
             // Initialization runs once per Lazy instance; cancelling the previous source stops any
             // pending refresh delay and any in-flight credential fetch still tied to the old token
             // before a new one is started.
-            _cts?.Cancel();
-            _cts?.Dispose();
-            _cts = new CancellationTokenSource();
-            await GetTOSKeys(_cts.Token);
+            await GetTOSKeys(ReplaceTokenSource());
             // With no client after every fetch failed, the next Init fetches the credentials again.
             if (_client == null)
             {
@@ -380,16 +377,22 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
             // a superseded schedule does not trigger a refresh.
             task.ContinueWith(t =>
             {
-                // The old source is swapped out here alone, so a concurrent expiry never cancels it
-                // once it is disposed.
-                var cts = new CancellationTokenSource();
-                var token = cts.Token;
-                var old = Interlocked.Exchange(ref _cts, cts);
-                old?.Cancel();
-                old?.Dispose();
-
-                _ = GetTOSKeys(token);
+                _ = GetTOSKeys(ReplaceTokenSource());
             }, ctk);
+        }
+
+        /// <summary>
+        /// Puts a new source in _cts and cancels and disposes the one it replaces. Each source is
+        /// swapped out by one caller alone, so concurrent refreshes never cancel a disposed one.
+        /// </summary>
+        private CancellationToken ReplaceTokenSource()
+        {
+            var cts = new CancellationTokenSource();
+            var token = cts.Token;
+            var old = Interlocked.Exchange(ref _cts, cts);
+            old?.Cancel();
+            old?.Dispose();
+            return token;
         }
 
         /// <summary>
@@ -445,16 +448,8 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                     if (ex.ErrorCode == "SecurityTokenExpired" || ex.ErrorCode.Equals("ExpiredToken") || ex.Message.Contains("The provided token has expired") || ex.Message.Contains("The security token you provided has expired"))
                     {
                         // Cancelling the current source also cancels the scheduled background
-                        // refresh, so only the refresh started here remains active. The source is
-                        // swapped out by this caller alone, so concurrent expiries never cancel a
-                        // disposed one.
-                        var cts = new CancellationTokenSource();
-                        var token = cts.Token;
-                        var old = Interlocked.Exchange(ref _cts, cts);
-                        old?.Cancel();
-                        old?.Dispose();
-
-                        await GetTOSKeys(token);
+                        // refresh, so only the refresh started here remains active.
+                        await GetTOSKeys(ReplaceTokenSource());
                     }
                 }
                 catch (Exception ex)
