@@ -228,7 +228,7 @@ namespace AIPetDesktop.Shell.Services
         public bool isRegister { get; set; } = true;
     }
 
-    // 新增窗口快捷键配置类
+    // 窗口快捷键配置类
     public class WindowShortcutProfile
     {
         public int WindowType { get; set; }
@@ -244,7 +244,7 @@ namespace AIPetDesktop.Shell.Services
         private static ShortcutService _instance;
         // 存储窗口快捷键的字典
         private readonly Dictionary<int, List<ShortcutConfig>> _windowShortcuts = new();
-        // 增加绑定快捷按键配置
+        // 各窗口类型的快捷键配置
         private readonly Dictionary<int, WindowShortcutProfile> _shortcutProfiles = new();
         // 防抖动锁对象
         private readonly object _debouncelock = new();
@@ -305,7 +305,7 @@ namespace AIPetDesktop.Shell.Services
             }
         }
 
-        // 增加设置防抖间隔的方法
+        // 设置防抖间隔
         public void SetShortcutDebounceInterval(int windowType, string shortcutKey, int debounceMs)
         {
             if (_shortcutProfiles.TryGetValue(windowType, out var profile))
@@ -492,7 +492,7 @@ namespace AIPetDesktop.Shell.Services
             };
         }
 
-        // 定义响应函数 - 改造后的通用版本
+        // 把快捷键动作发送给窗口的页面
         private async Task HandleShortcutConfigAsync(int windowId, string message, string shortcutKey)
         {
             // An empty message is rejected because the web side dispatches on the action name.

@@ -147,7 +147,7 @@ namespace AIPetDesktop.Shell.WebInterop
                             // the part after that root, e.g. "<base>\Assets\Web\models\a.json"
                             // becomes "\models\a.json". This is not done for "login-init" or
                             // "model-window", which keep the full path.
-                            modelPath = modelPath.Replace(webRoot, ""); //fix【装机版不支持页面导航异常-去除绝对路径】
+                            modelPath = modelPath.Replace(webRoot, ""); //装机版不支持页面导航异常-去除绝对路径
                         }
                     }
 

@@ -39,13 +39,13 @@ namespace AIPetDesktop.Shell.WebInterop
 {
     /// <summary>
     /// 通用性 
-    /// OnInputFocusChanged ✅
-    /// DataReport ✅
-    /// GetProcessList ✅
-    /// ToggleProcess ✅
-    /// ToggleAllProcesses ✅
-    /// CheckAlive ✅
-    /// DeleteAccount ✅
+    /// OnInputFocusChanged
+    /// DataReport
+    /// GetProcessList
+    /// ToggleProcess
+    /// ToggleAllProcesses
+    /// CheckAlive
+    /// DeleteAccount
     /// </summary>
     public partial class WebRequestHandler
     {
@@ -476,8 +476,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     return JsonSerializer.Serialize(new { state = false, error = $"IntelGameAssistantController未初始化" });
                 }
 
-                // The lifetime service is resolved and null-checked, but the shown code uses it
-                // only for this check.
+                // The lifetime service is resolved and null-checked here; it is not used further.
                 IntelGameAssistantLifetime? intelGameAssistantLifetime = AppContext.ServiceProvider?.GetRequiredService<IntelGameAssistantLifetime>();
                 if (intelGameAssistantLifetime == null)
                 {

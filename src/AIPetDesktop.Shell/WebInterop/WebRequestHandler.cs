@@ -33,7 +33,6 @@ namespace AIPetDesktop.Shell.WebInterop
 {
     public partial class WebRequestHandler
     {
-        #region old
         ILogger<WebRequestHandler> logger;
         /// <summary>
         /// 桌宠窗口管理器
@@ -1388,6 +1387,5 @@ namespace AIPetDesktop.Shell.WebInterop
             }
         }
 
-        #endregion
     }
 }
