@@ -220,7 +220,7 @@ namespace AIPetDesktop.Shell.WebInterop
                             ["share_progress"] = 0
                         }
                     };
-                    webDispatcher.Notify(-2, "native-notify", notifyObj.ToString());
+                    webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                     await intelGameAssistantLifetime.Start();
                     checkSdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
                 }
@@ -255,14 +255,14 @@ namespace AIPetDesktop.Shell.WebInterop
                             ["share_progress"] = progress
                         }
                     };
-                    webDispatcher.Notify(-2, "native-notify", notifyObj.ToString());
+                    webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                 }
                 JsonObject notifyObj2 = new JsonObject()
                 {
                     ["action"] = "share_markup_end",
                     ["params"] = new JsonObject() { }
                 };
-                webDispatcher.Notify(-2, "native-notify", notifyObj2.ToString());
+                webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj2.ToString());
 
                 return JsonSerializer.Serialize(new { flag = true, data = "" });
             }
@@ -278,7 +278,7 @@ namespace AIPetDesktop.Shell.WebInterop
                         ["error"] = ex.Message
                     }
                 };
-                webDispatcher.Notify(-2, "native-notify", notifyObj.ToString());
+                webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                 logger.LogError(ex, "分享过程发生异常");
                 return JsonSerializer.Serialize(new { flag = false, data = ex.Message });
             }
@@ -490,7 +490,7 @@ namespace AIPetDesktop.Shell.WebInterop
                             };
                             // Progress, end and error pushes for the SDK all go out with the same
                             // -2 target and "native-notify" channel as the share pushes.
-                            webDispatcher.Notify(-2, "native-notify", notifyObj.ToString());
+                            webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                             last = now;
                         }
                     });
@@ -508,7 +508,7 @@ namespace AIPetDesktop.Shell.WebInterop
                             ["error"] = ex.Message
                         }
                     };
-                    webDispatcher.Notify(-2, "native-notify", notifyObj.ToString());
+                    webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                     return JsonSerializer.Serialize(new { flag = false, data = ex.Message });
                 }
                 finally
@@ -529,7 +529,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     ["action"] = "intel_sdk_install_end",
                     ["params"] = new JsonObject() { }
                 };
-                webDispatcher.Notify(-2, "native-notify", notifyObj2.ToString());
+                webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj2.ToString());
                 
                 return JsonSerializer.Serialize(new { flag = true, data = "" });
             }

@@ -140,7 +140,7 @@ public partial class WebRequestHandler
                     // Tells the front end to stop its uninstall animation on failure. This reply
                     // puts the error text under "data", not "message", unlike the other failure
                     // replies.
-                    webDispatcher.Notify(-2, "native-notify", jsonRoot.ToString());
+                    webDispatcher.Notify((int)Domain.Shared.WindowType.All, "native-notify", jsonRoot.ToString());
                     return JsonSerializer.Serialize(new { success = false, data = ex.Message });
                 }
                 finally
@@ -164,7 +164,7 @@ public partial class WebRequestHandler
                     };
                     // Reached only when the delete succeeded. The front end gets exactly one of
                     // "intel_sdk_uninstall_error" or "intel_sdk_uninstall_end".
-                    webDispatcher.Notify(-2, "native-notify", jsonRoot.ToString());
+                    webDispatcher.Notify((int)Domain.Shared.WindowType.All, "native-notify", jsonRoot.ToString());
                 }
 
 

@@ -81,7 +81,7 @@ namespace AIPetDesktop.Shell.WebInterop
                         // Only a "model-window" change pushes a notification; info gets model_path
                         // first, then is deep-cloned, because a JsonNode that already has a parent
                         // cannot be attached to the new object.
-                        webInterop.Notify(1001, "partner_event", new JsonObject
+                        webInterop.Notify((int)WindowType.Live2D_HOST_WINDOW, "partner_event", new JsonObject
                         {
                             ["action"] = "changeUseModel",
                             ["info"] = new JsonObject
@@ -205,7 +205,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 if (sdkStatus is IntelSdkErrorStatus.InstalledButNotRunning)
                 {
                     var start = new JsonObject { ["action"] = "deploying_markup_doing", ["params"] = new JsonObject { ["deploy_progress"] = 0 } };
-                    webInterop.Notify(-2, "native-notify", start.ToString());
+                    webInterop.Notify((int)WindowType.All, "native-notify", start.ToString());
                     // An installed but stopped SDK is started first. A 0% progress notice is sent
                     // beforehand so the page shows activity while it starts.
                     await igaLifetime.Start();
@@ -243,17 +243,17 @@ namespace AIPetDesktop.Shell.WebInterop
                         ["action"] = "deploying_markup_doing",
                         ["params"] = new JsonObject { ["deploy_progress"] = progress }
                     };
-                    webInterop.Notify(-2, "native-notify", jsonObject.ToString());
+                    webInterop.Notify((int)WindowType.All, "native-notify", jsonObject.ToString());
                 }
 
                 var end = new JsonObject { ["action"] = "deploying_markup_end", ["params"] = new JsonObject { } };
-                webInterop.Notify(-2, "native-notify", end.ToString());
+                webInterop.Notify((int)WindowType.All, "native-notify", end.ToString());
 
             }
             catch (Exception? ex)
             {
                 var error = new JsonObject { ["action"] = "deploying_markup_error", ["params"] = new JsonObject { ["error"] = ex.Message } };
-                webInterop.Notify(-2, "native-notify", error.ToString());
+                webInterop.Notify((int)WindowType.All, "native-notify", error.ToString());
                 logger.LogError(ex, "部署过程发生异常");
                 return JsonSerializer.Serialize(new { success = false, msg = ex.Message });
             }

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using AIPetDesktop.Domain.Jobs.VisibleApplication;
 using AIPetDesktop.Domain.Modules.WebInterop;
+using AIPetDesktop.Domain.Shared;
 using Microsoft.Extensions.Logging;
 using static AIPetDesktop.Infrastructure.Win32.Win32API;
 
@@ -125,7 +126,7 @@ namespace AIPetDesktop.Domain.Modules.IntelGameAssistant
                     ["time"] = capture.Time.ToUnixTimeMilliseconds(),
                 }
             };
-            webInterop.Notify(-2, "native-notify", notifyObj.ToString());
+            webInterop.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
         }
 
         private void ConfirmMarkup()
