@@ -102,42 +102,42 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                         {
                             _dataReport.TrackEvent("TosUploadTime0", new Dictionary<string, object>
                                  {
-                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", uploadEndime-uploadStartTime }
+                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", interval }
                                     });
                         }
                         else if (objectKey.EndsWith(".jpeg") && 50 <= interval &&  interval < 100)
                         {
                             _dataReport.TrackEvent("TosUploadTime50", new Dictionary<string, object>
                                  {
-                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", uploadEndime-uploadStartTime }
+                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", interval }
                                     });
                         }
                         else if (objectKey.EndsWith(".jpeg") && 100 <= interval &&  interval < 200)
                         {
                             _dataReport.TrackEvent("TosUpload100", new Dictionary<string, object>
                                  {
-                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", uploadEndime-uploadStartTime }
+                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", interval }
                                     });
                         }
                         else if (objectKey.EndsWith(".jpeg") && 200 <= interval && interval < 300)
                         {
                             _dataReport.TrackEvent("TosUpload200", new Dictionary<string, object>
                                  {
-                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", uploadEndime-uploadStartTime }
+                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", interval }
                                     });
                         }
                         if (objectKey.EndsWith(".jpeg") && 300 <= interval && interval <400)
                         {
                             _dataReport.TrackEvent("TosUpload300", new Dictionary<string, object>
                                  {
-                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", uploadEndime-uploadStartTime }
+                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", interval }
                                     });
                         } 
                         if (objectKey.EndsWith(".jpeg") && 400 <= interval)
                         {
                             _dataReport.TrackEvent("TosUpload400", new Dictionary<string, object>
                                  {
-                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", uploadEndime-uploadStartTime }
+                                        { "is_success", true },{ "bucket", bucket??this._bucketName},{ "key", objectKey },{"duration", interval }
                                     });
                         }
                     }
@@ -342,7 +342,7 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
 
                             _dataReport.TrackEvent("TosInitResult", new Dictionary<string, object>
                                  {
-                                        { "is_success", false },{ "error_msg", ex.Message.ToString()},{ "error_stack", ex.ToString() }
+                                        { "is_success", false },{ "error_msg", ex.Message},{ "error_stack", ex.ToString() }
                                     });
                             // A cancelled token makes this delay throw; the outer catch logs it
                             // and the loop ends.
@@ -372,10 +372,9 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
             {
                 duration = 3000;
             }
-            var task = Task.Delay(TimeSpan.FromSeconds(duration), ctk);
             // Passing ctk to ContinueWith means a cancelled delay never runs the continuation, so
             // a superseded schedule does not trigger a refresh.
-            task.ContinueWith(t =>
+            Task.Delay(TimeSpan.FromSeconds(duration), ctk).ContinueWith(t =>
             {
                 _ = GetTOSKeys(ReplaceTokenSource());
             }, ctk);
@@ -441,7 +440,7 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                                     });
                     }
 
-                    logger?.LogError($"tos {callerFuncName} TosServerException failed, request id {ex.RequestID}, status code {ex.ErrorCode},  Key:{objectkey}, error message {ex.Message},{(retry < maxRetry - 1 ? "auto retry!" : "reached the maximum number of retries")},ex:{ex.ToString()}");
+                    logger?.LogError($"tos {callerFuncName} TosServerException failed, request id {ex.RequestID}, status code {ex.ErrorCode},  Key:{objectkey}, error message {ex.Message},{(retry < maxRetry - 1 ? "auto retry!" : "reached the maximum number of retries")},ex:{ex}");
                     // Expired temporary credentials are detected both by error code and by message
                     // text, since the two providers report expiry differently; the client is
                     // rebuilt before the next attempt so the retry uses fresh credentials.

@@ -64,7 +64,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
                         // Each key is prefixed with a tab ahead of the text built so far, so keys
                         // "a","b" yield "\t\ta" followed by "b"; only keys are logged, never
                         // values.
-                        propslog = "\t" + propslog + item.Key.ToString();
+                        propslog = "\t" + propslog + item.Key;
                     }
                 }
                 _logger?.LogError(ex, $"TrackEvent {eventName} error:" + propslog);

@@ -36,7 +36,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
 
             sa = new SensorsAnalytics(consumer, false);
 
-            var predefinedCommonProps = PreprocessProperties(predefinedCommonProperties).Item2;
+            var predefinedCommonProps = PreprocessProperties(predefinedCommonProperties).props;
 
             // The login flag is added per call by PreprocessProperties, so it must not be fixed as
             // a super property at startup.
@@ -72,8 +72,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
         {
             try
             {
-                var attr = publicPropertyEnum.GetType().GetField(publicPropertyEnum.ToString())?.GetCustomAttribute<DescriptionAttribute>();
-                var publicPropertyKey = attr?.Description;
+                var publicPropertyKey = publicPropertyEnum.GetCustomAttribute<DescriptionAttribute>()?.Description;
                 if (string.IsNullOrEmpty(publicPropertyKey))
                 {
                     return;
@@ -203,7 +202,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
         private bool IsNumber(object value)
         {
             return value is sbyte || value is int || value is long || value is byte || value is ushort ||
-                value is uint || value is ulong || value is decimal || value is short || value is float || value is float || value is double;
+                value is uint || value is ulong || value is decimal || value is short || value is float || value is double;
         }
 
         private bool IsValidPropertyType(object value)

@@ -1,6 +1,5 @@
 using AIPetDesktop.Domain.Modules.WebInterop;
 using AIPetDesktop.Infrastructure.DataReport;
-using AIPetDesktop.Infrastructure.Singleton;
 using AIPetDesktop.Shell.Controls;
 using AIPetDesktop.Shell.WindowManagement;
 using Microsoft.Extensions.DependencyInjection;
@@ -273,7 +272,7 @@ namespace AIPetDesktop.Shell.Services
         /// The first access runs InitializeProfiles, which needs AppContext.ServiceProvider and
         /// ISettingsService to be available already.
         /// </summary>
-        public static ShortcutService Instance => _instance ?? (_instance = new ShortcutService());
+        public static ShortcutService Instance => _instance ??= new ShortcutService();
 
         private async Task<bool> ExecuteWithDebounce(ShortcutConfig config, int windowId, Window window)
         {
@@ -345,7 +344,7 @@ namespace AIPetDesktop.Shell.Services
                 {
                     // 重新注册快捷键
                     var multimediaType = Domain.Shared.WindowType.Multimedia;
-                    var oldWindow = SingletonBase<WindowManager>.Instance.GetActiveWindow(multimediaType);
+                    var oldWindow = WindowManager.Instance.GetActiveWindow(multimediaType);
                     // 初始化配置
                     InitializeModelWindowShortcuts();
                     // With no active Multimedia window there is nothing to re-register. The new
@@ -441,7 +440,7 @@ namespace AIPetDesktop.Shell.Services
                         {
                             // This toggles the MultimediaNew window, not the Multimedia window the
                             // keys are registered on.
-                            var multimediaWindow = SingletonBase<WindowManager>.Instance
+                            var multimediaWindow = WindowManager.Instance
                                 .GetActiveWindow(Domain.Shared.WindowType.MultimediaNew);
 
                             if (multimediaWindow != null)

@@ -147,7 +147,7 @@ public partial class WebRequestHandler
         }
         catch (Exception ex)
         {
-            logger.LogError(ex, $"获取游戏列表失败");
+            logger.LogError(ex, "获取游戏列表失败");
             return JsonSerializer.Serialize(new { success = false, message = "获取游戏列表失败" });
         }
     }
@@ -183,7 +183,7 @@ public partial class WebRequestHandler
         }
         catch (Exception ex)
         {
-            logger.LogError(ex, $"获取游戏标注列表失败");
+            logger.LogError(ex, "获取游戏标注列表失败");
             return JsonSerializer.Serialize(new { success = false, message = "获取游戏标注列表失败" });
         }
     }
@@ -273,7 +273,7 @@ public partial class WebRequestHandler
         }
         catch (Exception ex)
         {
-          logger.LogError(ex, $"Start Record Location Advice");
+          logger.LogError(ex, "Start Record Location Advice");
           return JsonSerializer.Serialize(new { success = false, message = "Start Record Location Advice"});
         }
     }

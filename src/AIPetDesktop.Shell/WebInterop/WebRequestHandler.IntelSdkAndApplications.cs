@@ -25,13 +25,13 @@ public partial class WebRequestHandler
             try
             {
                 var webDispatcher =
-                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<Domain.Modules.WebInterop.IWebInterop>();
+                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<IWebInterop>();
                 // GetRequiredService throws when the service is not registered, so this check only
                 // covers a null ServiceProvider. The throw itself is turned into a failure reply
                 // by the outer catch.
                 if (webDispatcher == null) return JsonSerializer.Serialize(new { success = false, message = "内部服务异常" });
 
-                var intelSdkManager = Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<Domain.Modules.IntelGameAssistant.IntelSdkManager>();
+                var intelSdkManager = Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<IntelSdkManager>();
                 if (intelSdkManager == null) return JsonSerializer.Serialize(new { success = false, message = "IntelSdkManager未初始化" });
 
                 // The data argument is ignored; the reply carries an empty data string on success.
@@ -63,10 +63,10 @@ public partial class WebRequestHandler
                 if (!state.HasValue) return JsonSerializer.Serialize(new { success = false, message = "无效的参数值" });
 
                 var webDispatcher =
-                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<Domain.Modules.WebInterop.IWebInterop>();
+                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<IWebInterop>();
                 if (webDispatcher == null) return JsonSerializer.Serialize(new { success = false, message = "内部服务异常" });
 
-                var intelSdkManager = Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<Domain.Modules.IntelGameAssistant.IntelSdkManager>();
+                var intelSdkManager = Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<IntelSdkManager>();
                 // This message differs from the other handlers even though the same manager is
                 // resolved.
                 if (intelSdkManager == null) return JsonSerializer.Serialize(new { success = false, message = "SettingInfo未初始化" });
@@ -107,12 +107,12 @@ public partial class WebRequestHandler
             try
             {
                 var webDispatcher =
-                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<Domain.Modules.WebInterop.IWebInterop>();
+                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<IWebInterop>();
                 if (webDispatcher == null)
                     return JsonSerializer.Serialize(new { success = false, message = "内部服务异常" });
 
                 var intelSdkManager =
-                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<Domain.Modules.IntelGameAssistant.IntelSdkManager>();
+                    Domain.Shared.AppContext.ServiceProvider?.GetRequiredService<IntelSdkManager>();
                 if (intelSdkManager == null)
                     return JsonSerializer.Serialize(new { success = false, message = "IntelSdkManager未初始化" });
 

@@ -65,9 +65,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 {
 
                     //详情资源
-                    var uri = info?["detail_image_url"]?.GetValue<string>() ?? desktopL2DInfo?["detail_image_url"]?.GetValue<string>() ?? "";
-
-                    modelPath = uri;
+                    modelPath = info?["detail_image_url"]?.GetValue<string>() ?? desktopL2DInfo?["detail_image_url"]?.GetValue<string>() ?? "";
                 }
 
                 if (isSuccess)
@@ -250,7 +248,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 webInterop.Notify((int)WindowType.All, "native-notify", end.ToString());
 
             }
-            catch (Exception? ex)
+            catch (Exception ex)
             {
                 var error = new JsonObject { ["action"] = "deploying_markup_error", ["params"] = new JsonObject { ["error"] = ex.Message } };
                 webInterop.Notify((int)WindowType.All, "native-notify", error.ToString());
@@ -386,7 +384,7 @@ namespace AIPetDesktop.Shell.WebInterop
 
 
             }
-            catch (Exception? ex)
+            catch (Exception ex)
             {
                 return JsonSerializer.Serialize(new { success = false, msg = ex.Message });
             }

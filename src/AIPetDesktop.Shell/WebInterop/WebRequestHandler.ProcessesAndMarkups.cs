@@ -266,9 +266,9 @@ namespace AIPetDesktop.Shell.WebInterop
                 }
                 // Each game-assistant handler checks the CPU after resolving the controller.
                 // Unsupported machines get state false with the error text, never an exception.
-                if (controller.IsSupportedIntelUltraCPU == false)
+                if (!controller.IsSupportedIntelUltraCPU)
                 {
-                    logger.LogInformation($"当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
+                    logger.LogInformation("当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
                     return JsonSerializer.Serialize(new { state = false, error = "当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用" });
                 }
                 // Convert.ToInt64(null) returns 0, so a missing event_id looks up id 0. A
@@ -298,9 +298,9 @@ namespace AIPetDesktop.Shell.WebInterop
                 {
                     return JsonSerializer.Serialize(new { state = false, error = "IntelGameAssistantController未初始化" });
                 }
-                if (controller.IsSupportedIntelUltraCPU == false)
+                if (!controller.IsSupportedIntelUltraCPU)
                 {
-                    logger.LogInformation($"当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
+                    logger.LogInformation("当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
                     return JsonSerializer.Serialize(new { state = false, error = "当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用" });
                 }
                 // This only checks availability; it records nothing itself.
@@ -334,9 +334,9 @@ namespace AIPetDesktop.Shell.WebInterop
                 {
                     return JsonSerializer.Serialize(new { state = false, error = "IntelGameAssistantController未初始化" });
                 }
-                if (controller.IsSupportedIntelUltraCPU == false)
+                if (!controller.IsSupportedIntelUltraCPU)
                 {
-                    logger.LogInformation($"当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
+                    logger.LogInformation("当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
                     return JsonSerializer.Serialize(new { state = false, error = "当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用" });
                 }
 
@@ -376,9 +376,9 @@ namespace AIPetDesktop.Shell.WebInterop
                 {
                     return JsonSerializer.Serialize(new { state = false, error = "IntelGameAssistantController未初始化" });
                 }
-                if (controller.IsSupportedIntelUltraCPU == false)
+                if (!controller.IsSupportedIntelUltraCPU)
                 {
-                    logger.LogInformation($"当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
+                    logger.LogInformation("当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
                     return JsonSerializer.Serialize(new { state = false, error = "当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用" });
                 }
 
@@ -386,7 +386,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // numeric ids.
                 JsonNode? eventList = JsonNode.Parse(data)?["info"]?["event_list"];
                 List<long>? scenesIdList = JsonSerializer.Deserialize<List<long>>(eventList ?? new JsonArray());
-                if (scenesIdList == null || scenesIdList.Count() == 0)
+                if (scenesIdList == null || scenesIdList.Count == 0)
                 {
                     logger.LogError("DeleteGameMarkup Error: 参数错误");
                     return JsonSerializer.Serialize(new { state = false, error = "参数错误" });
@@ -434,9 +434,9 @@ namespace AIPetDesktop.Shell.WebInterop
                 {
                     return JsonSerializer.Serialize(new { state = false, error = "IntelGameAssistantController未初始化" });
                 }
-                if (controller.IsSupportedIntelUltraCPU == false)
+                if (!controller.IsSupportedIntelUltraCPU)
                 {
-                    logger.LogInformation($"当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
+                    logger.LogInformation("当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用");
                     return JsonSerializer.Serialize(new { state = false, error = "当前计算机并非Intel-Ultra系列,获取本地标注列表功能不可使用" });
                 }
 
@@ -473,22 +473,22 @@ namespace AIPetDesktop.Shell.WebInterop
                 IntelGameAssistantController? intelGameAssistantController = AppContext.ServiceProvider?.GetRequiredService<IntelGameAssistantController>();
                 if (intelGameAssistantController == null)
                 {
-                    return JsonSerializer.Serialize(new { state = false, error = $"IntelGameAssistantController未初始化" });
+                    return JsonSerializer.Serialize(new { state = false, error = "IntelGameAssistantController未初始化" });
                 }
 
                 // The lifetime service is resolved and null-checked here; it is not used further.
                 IntelGameAssistantLifetime? intelGameAssistantLifetime = AppContext.ServiceProvider?.GetRequiredService<IntelGameAssistantLifetime>();
                 if (intelGameAssistantLifetime == null)
                 {
-                    return JsonSerializer.Serialize(new { state = false, error = $"IntelGameAssistantLifetime未初始化" });
+                    return JsonSerializer.Serialize(new { state = false, error = "IntelGameAssistantLifetime未初始化" });
                 }
 
                 // This is logged before the CPU check, so it appears even when deployment is then
                 // refused.
-                logger.LogInformation($"开始部署");
-                if (intelGameAssistantController.IsSupportedIntelUltraCPU == false)
+                logger.LogInformation("开始部署");
+                if (!intelGameAssistantController.IsSupportedIntelUltraCPU)
                 {
-                    logger.LogWarning($"当前计算机并非Intel-Ultra系列,部署功能不可使用");
+                    logger.LogWarning("当前计算机并非Intel-Ultra系列,部署功能不可使用");
                     // This message differs from the one in the other game-assistant handlers
                     // because this path is about deployment, not the local markup list.
                     return JsonSerializer.Serialize(new { state = false, error = "该功能仅限intel AI PC机型使用" });

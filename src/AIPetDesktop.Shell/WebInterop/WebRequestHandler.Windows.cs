@@ -80,7 +80,7 @@ namespace AIPetDesktop.Shell.WebInterop
                         lastWnd.BringToFront();
                         var dispatcherService = AppContext.ServiceProvider?.GetRequiredService<IWebInterop>();
                         if (dispatcherService == null)
-                            return JsonSerializer.Serialize(new Result<bool>(false, $"WebDispatcher is null"));
+                            return JsonSerializer.Serialize(new Result<bool>(false, "WebDispatcher is null"));
 
                         var dic = new Dictionary<string, object>();
                         dic["action"] = "activeWindow";
@@ -90,7 +90,7 @@ namespace AIPetDesktop.Shell.WebInterop
                             ["params"] = paramsNode
                         };
 
-                        var notifyData = System.Text.Json.JsonSerializer.Serialize(dic);
+                        var notifyData = JsonSerializer.Serialize(dic);
                         // The page in the already open window learns of the new params only
                         // through this "active_window_event" notification.
                         dispatcherService.Notify(wndType, "active_window_event", notifyData);
@@ -101,13 +101,13 @@ namespace AIPetDesktop.Shell.WebInterop
 
                     var config = WindowManager.GetDefaultConfig((WindowType)wndType);
                     if (config == null)
-                        return JsonSerializer.Serialize(new Result<bool>(false, $"窗体类型不存在"));
+                        return JsonSerializer.Serialize(new Result<bool>(false, "窗体类型不存在"));
                     // The params are set on the config that GetDefaultConfig returned for this
                     // window type, so the new window's page gets them.
                     config.UrlParams = urlParms;
                     var window = await WindowManager.Instance.TryCreateWindow(config);
                     if (window == null)
-                        return JsonSerializer.Serialize(new Result<bool>(false, $"创建窗体失败"));
+                        return JsonSerializer.Serialize(new Result<bool>(false, "创建窗体失败"));
 
                     window.BringToFront();
                     window.Show();

@@ -245,7 +245,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // check below is needed before reading Bounds.
                 var primaryScreen = System.Windows.Forms.Screen.PrimaryScreen;
 
-                if (primaryScreen == null || primaryScreen.Bounds == null)
+                if (primaryScreen == null)
                 {
                     return JsonSerializer.Serialize(new
                     {
@@ -381,8 +381,7 @@ namespace AIPetDesktop.Shell.WebInterop
             else
             {
 
-                var window1 = await WindowManager.Instance.TryCreateDefaultWindow(WindowType.MultimediaOutput);
-                if (window1 is not MultiMediaWindow window2)
+                if (await WindowManager.Instance.TryCreateDefaultWindow(WindowType.MultimediaOutput) is not MultiMediaWindow newWindow)
                 {
                     return JsonSerializer.Serialize(new
                     {
@@ -392,8 +391,8 @@ namespace AIPetDesktop.Shell.WebInterop
                 }
                 // The content is updated before Show so the window does not appear with stale or
                 // empty content first.
-                await window2.Update(model);
-                window2.Show();
+                await newWindow.Update(model);
+                newWindow.Show();
             }
             return JsonSerializer.Serialize(new
             {
@@ -407,9 +406,7 @@ namespace AIPetDesktop.Shell.WebInterop
         {
             var window = WindowManager.Instance.GetActiveWindow(WindowType.ActionCenterWindow);
 
-            var s = url;
-
-            if (string.IsNullOrEmpty(s))
+            if (string.IsNullOrEmpty(url))
             {
                 return JsonSerializer.Serialize(new
                 {
@@ -421,7 +418,7 @@ namespace AIPetDesktop.Shell.WebInterop
             {
                 // Setting Source on an existing window navigates it to the new url instead of
                 // opening a second activity window.
-                secondWindow.Source = s;
+                secondWindow.Source = url;
 
                 WindowUtility.BringToFront(secondWindow);
             }
@@ -431,7 +428,7 @@ namespace AIPetDesktop.Shell.WebInterop
 
                 // The url is set on the config before creation, so the new window loads it from
                 // the start.
-                config.Url = s;
+                config.Url = url;
 
                 var newWindow = await WindowManager.Instance.TryCreateWindow(config);
 
@@ -712,8 +709,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // The visibility change is checked with its result so pages are notified only when
                 // the state really changed. Success is returned either way while the window
                 // exists.
-                var res = _petWindowManager.PetWindowVisibleSwitch(window, false);
-                if (res)
+                if (_petWindowManager.PetWindowVisibleSwitch(window, false))
                 {
                     // WindowType.NONE is passed as the target window id, and the same
                     // partner_event name is used for the mode switches, so listeners tell events
@@ -747,8 +743,7 @@ namespace AIPetDesktop.Shell.WebInterop
             var window = WindowManager.Instance.GetActiveWindow(WindowType.Live2D_HOST_WINDOW);
             if (window != null)
             {
-                var res = _petWindowManager.PetWindowVisibleSwitch(window, true);
-                if (res)
+                if (_petWindowManager.PetWindowVisibleSwitch(window, true))
                 {
                     AppContext.ServiceProvider.GetRequiredService<IWebInterop>().Notify((int)WindowType.NONE, "partner_event", JsonSerializer.Serialize(new { eventName = "changePetWindowVisbility", data = true }));
                 }
@@ -874,7 +869,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // property names. A property without that attribute can never be read through this
                 // method.
                 var property = typeof(SettingInfo).GetProperties()
-                    .FirstOrDefault(p => p.GetCustomAttribute<Microsoft.Extensions.Configuration.ConfigurationKeyNameAttribute>()?.Name == key);
+                    .FirstOrDefault(p => p.GetCustomAttribute<ConfigurationKeyNameAttribute>()?.Name == key);
                 
                 if (property != null)
                 {
@@ -914,7 +909,7 @@ namespace AIPetDesktop.Shell.WebInterop
             // Dispatcher.Invoke with an async lambda returns the lambda's Task, which is awaited
             // here. Only the part up to the first await runs synchronously on the UI thread. Theme
             // and language changes touch UI state, so they must run on the dispatcher.
-            return await System.Windows.Application.Current.Dispatcher.Invoke(async () =>
+            return await Application.Current.Dispatcher.Invoke(async () =>
             {
                 try
                 {
@@ -940,8 +935,7 @@ namespace AIPetDesktop.Shell.WebInterop
                         // becomes "zh" and "en" stays "en". The comparison above uses the full
                         // value, so a regional code may differ from the stored base and be
                         // re-applied each time.
-                        var val = valueNode.GetValue<string>().Split('-')[0];
-                        UserState.Language = val;
+                        UserState.Language = valueNode.GetValue<string>().Split('-')[0];
                     }
 
                     return JsonSerializer.Serialize(new

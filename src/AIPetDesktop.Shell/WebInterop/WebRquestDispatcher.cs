@@ -374,8 +374,8 @@ namespace AIPetDesktop.Shell.WebInterop
             // method names.
             if (string.IsNullOrEmpty(rtn))
             {
-                rtn = JsonSerializer.Serialize(new Result<bool>(false, $"未知的处理方法"));
-                logger.LogWarning("response web request: 未实现的方法 memthod:{0},response data:{11}", method, data);
+                rtn = JsonSerializer.Serialize(new Result<bool>(false, "未知的处理方法"));
+                logger.LogWarning("response web request: 未实现的方法 method:{0},response data:{1}", method, data);
             }
             return rtn;
         }
@@ -424,7 +424,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 var window = WindowManager.Instance.GetActiveWindow(wndType);
                 if (window is not WebWindowBase wnd)
                 {
-                    throw new System.Exception("窗口不存在");
+                    throw new Exception("窗口不存在");
                 }
                 return await wnd.CallWebMethodAsync(jsCode);
             }
@@ -518,8 +518,7 @@ namespace AIPetDesktop.Shell.WebInterop
 
             // Leaves before the UI dispatch when no target window exists, such as a closed single
             // window or a Chat-only message.
-            if ((needNotifyWnds == null ||
-                needNotifyWnds.Count() == 0))
+            if (needNotifyWnds == null || needNotifyWnds.Count() == 0)
                 return false;
             // Posting to WebView2 needs the UI thread, so each window gets the message there before
             // this returns. A window that can't take it (closing, or its WebView2 not made yet) is
