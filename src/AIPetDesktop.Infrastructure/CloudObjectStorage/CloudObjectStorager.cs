@@ -264,7 +264,7 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                             }
                         }
                         catch { }
-                        using (Stream getObjectOutput = tosObj.Content)
+                        using (Stream content = tosObj.Content)
                         {
                             string dir = Path.GetDirectoryName(path);
 
@@ -278,7 +278,7 @@ namespace AIPetDesktop.Infrastructure.CloudObjectStorage
                             // overwrites any partial data from an earlier one.
                             using (FileStream fs = File.Create(path))
                             {
-                                await getObjectOutput.CopyToAsync(fs);
+                                await content.CopyToAsync(fs);
                             }
                         }
                         

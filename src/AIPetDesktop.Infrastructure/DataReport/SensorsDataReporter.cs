@@ -131,11 +131,11 @@ namespace AIPetDesktop.Infrastructure.DataReport
 
         }
 
-        public void TrackPublicProperty(PublicPropertyEnum userPropertyEnum, object value)
+        public void TrackPublicProperty(PublicPropertyEnum publicPropertyEnum, object value)
         {
             // Not gated on _server; public properties are kept in memory and only leave the
             // process with later events.
-            sensorsDataTracker.SetPublicProperty(userPropertyEnum, value);
+            sensorsDataTracker.SetPublicProperty(publicPropertyEnum, value);
         }
     }
 }

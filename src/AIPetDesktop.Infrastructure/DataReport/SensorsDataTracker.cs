@@ -24,7 +24,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
         /// <summary>
         /// Number of SafeExcute actions currently running, which Dispose waits on before flushing.
         /// </summary>
-        private long countDown = 0;         //  当前正在运行中的原子进程数量
+        private long runningActionCount = 0;         //  当前正在运行中的原子进程数量
 
         public void Init(string deviceId, string serverUrl, ICallback failCallBack, string localLogFilePath, Dictionary<string, object> predefinedCommonProperties)
         {
@@ -219,7 +219,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
                 return;
             }
 
-            Interlocked.Increment(ref countDown);
+            Interlocked.Increment(ref runningActionCount);
             try
             {
                 // Checked again after the increment, so a Dispose that began between the first
@@ -233,7 +233,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
             }
             finally
             {
-                Interlocked.Decrement(ref countDown);
+                Interlocked.Decrement(ref runningActionCount);
             }
         }
 
@@ -255,7 +255,7 @@ namespace AIPetDesktop.Infrastructure.DataReport
                 var spin = new SpinWait();
                 // Waits until every running action has finished, so none is still using sa when it
                 // is flushed and shut down.
-                while (Interlocked.Read(ref countDown) > 0)
+                while (Interlocked.Read(ref runningActionCount) > 0)
                 {
                     spin.SpinOnce();
                 }

@@ -249,18 +249,18 @@ namespace AIPetDesktop.Shell.Services
         private readonly object _debouncelock = new();
         /// <summary>
         /// This can stay null when the reporter cannot be resolved, so every use is written as
-        /// dateReport?.
+        /// _dataReporter?.
         /// </summary>
-        private IDataReporter dateReport;
+        private IDataReporter _dataReporter;
 
         private ShortcutService()
         {
-            // Profiles are built before the reporter is resolved. Handlers read dateReport only
+            // Profiles are built before the reporter is resolved. Handlers read _dataReporter only
             // when they run, so the order does not matter to them.
             InitializeProfiles(); // 初始化配置
             try
             {
-                dateReport = AppContext.ServiceProvider.GetRequiredService<IDataReporter>();
+                _dataReporter = AppContext.ServiceProvider.GetRequiredService<IDataReporter>();
             }
             catch
             {
@@ -402,7 +402,7 @@ namespace AIPetDesktop.Shell.Services
                             // The gesture captured here is the one from settings when the profile
                             // was built. It is sent along so the web side can show the key that
                             // fired.
-                            await HandleShortcutConfigAsync(windowId, 
+                            await SendShortcutActionAsync(windowId, 
                                 "toggleRecording", 
                                 recordKey
                             );
@@ -414,7 +414,7 @@ namespace AIPetDesktop.Shell.Services
                         DebounceMs = 300,
                         Handler = async (windowId, window) =>
                         {
-                            await HandleShortcutConfigAsync(windowId, 
+                            await SendShortcutActionAsync(windowId, 
                                 "toggleMic", 
                                 microphoneKey
                             );
@@ -426,7 +426,7 @@ namespace AIPetDesktop.Shell.Services
                         DebounceMs = 200,
                         Handler = async (windowId, window) =>
                         {
-                            await HandleShortcutConfigAsync(windowId, 
+                            await SendShortcutActionAsync(windowId, 
                                 "toggleIMWindow", 
                                 imKey
                             );
@@ -453,7 +453,7 @@ namespace AIPetDesktop.Shell.Services
                                     if (multimediaWindow.WindowState == WindowState.Minimized)
                                     {
                                         multimediaWindow.WindowState = WindowState.Normal;
-                                        dateReport?.TrackEvent("ShortcutKeyPress", new Dictionary<string, object>
+                                        _dataReporter?.TrackEvent("ShortcutKeyPress", new Dictionary<string, object>
                                         {
                                             ["shortcut_key_name"] = "弹出窗口",
                                             ["shortcut_key_button"] = multimediaKey
@@ -462,7 +462,7 @@ namespace AIPetDesktop.Shell.Services
                                     else
                                     {
                                         multimediaWindow.WindowState = WindowState.Minimized;
-                                        dateReport?.TrackEvent("ShortcutKeyPress", new Dictionary<string, object>
+                                        _dataReporter?.TrackEvent("ShortcutKeyPress", new Dictionary<string, object>
                                         {
                                             ["shortcut_key_name"] = "攻略窗口最小化",
                                             ["shortcut_key_button"] = multimediaKey
@@ -492,7 +492,7 @@ namespace AIPetDesktop.Shell.Services
         }
 
         // 把快捷键动作发送给窗口的页面
-        private async Task HandleShortcutConfigAsync(int windowId, string message, string shortcutKey)
+        private async Task SendShortcutActionAsync(int windowId, string message, string shortcutKey)
         {
             // An empty message is rejected because the web side dispatches on the action name.
             if (string.IsNullOrEmpty(message))

@@ -206,11 +206,11 @@ namespace AIPetDesktop.Shell.WebInterop
                 {
                     return JsonSerializer.Serialize(new { flag = false, data = "请选择分享场景" });
                 }
-                var checkSdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
+                var sdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
                 // When the SDK has no runtime path, a progress of 0 is pushed first so the page
                 // shows the share as started while Start() runs. The status is then read again,
                 // because the earlier value is stale.
-                if (checkSdkStatus == IntelSdkErrorStatus.NotRuntimePath)
+                if (sdkStatus == IntelSdkErrorStatus.NotRuntimePath)
                 {
                     JsonObject notifyObj = new JsonObject()
                     {
@@ -222,30 +222,30 @@ namespace AIPetDesktop.Shell.WebInterop
                     };
                     webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                     await intelGameAssistantLifetime.Start();
-                    checkSdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
+                    sdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
                 }
                 // InitAppidFail is treated as possibly transient. If a start task is pending, it
                 // is awaited and the status is rechecked once. Without a pending task, the status
                 // is simply read again.
-                if (checkSdkStatus == IntelSdkErrorStatus.InitAppidFail)
+                if (sdkStatus == IntelSdkErrorStatus.InitAppidFail)
                 {
                     if (intelGameAssistantLifetime.StartTsk != null)
                     {
                         await intelGameAssistantLifetime.StartTsk;
                     }
-                    checkSdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
+                    sdkStatus = intelGameAssistantLifetime.CheckSdkStatus();
                 }
                 // Any status other than Ready becomes an exception whose message comes from the
                 // enum value's ErrorMessageAttribute. The catch below then sends it to the page as
                 // share_markup_error.
-                if (checkSdkStatus != IntelSdkErrorStatus.Ready)
+                if (sdkStatus != IntelSdkErrorStatus.Ready)
                 {
-                    throw new Exception(checkSdkStatus.GetCustomAttribute<ErrorMessageAttribute>().Message);
+                    throw new Exception(sdkStatus.GetCustomAttribute<ErrorMessageAttribute>().Message);
                 }
-                var tsk = intelGameAssistantController.ShareMarkupToCloud(sceneList);
+                var shareProgress = intelGameAssistantController.ShareMarkupToCloud(sceneList);
                 // Each value produced by the async stream is forwarded to the page as it arrives.
                 // share_markup_end is sent only after the stream completes without throwing.
-                await foreach (var progress in tsk)
+                await foreach (var progress in shareProgress)
                 {
                     JsonObject notifyObj = new JsonObject()
                     {
@@ -257,12 +257,12 @@ namespace AIPetDesktop.Shell.WebInterop
                     };
                     webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj.ToString());
                 }
-                JsonObject notifyObj2 = new JsonObject()
+                JsonObject shareEndNotify = new JsonObject()
                 {
                     ["action"] = "share_markup_end",
                     ["params"] = new JsonObject() { }
                 };
-                webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj2.ToString());
+                webDispatcher.Notify((int)WindowType.All, "native-notify", shareEndNotify.ToString());
 
                 return JsonSerializer.Serialize(new { flag = true, data = "" });
             }
@@ -524,12 +524,12 @@ namespace AIPetDesktop.Shell.WebInterop
                 }
                 // The end notification is reached only when DownloadSdk completed without
                 // throwing, because the catch returns early.
-                JsonObject notifyObj2 = new JsonObject()
+                JsonObject installEndNotify = new JsonObject()
                 {
                     ["action"] = "intel_sdk_install_end",
                     ["params"] = new JsonObject() { }
                 };
-                webDispatcher.Notify((int)WindowType.All, "native-notify", notifyObj2.ToString());
+                webDispatcher.Notify((int)WindowType.All, "native-notify", installEndNotify.ToString());
                 
                 return JsonSerializer.Serialize(new { flag = true, data = "" });
             }

@@ -44,19 +44,19 @@ public partial class WebRequestHandler
                 case "setGameStartPathData":
                     // game_path and arguments are passed through as null when absent, so the
                     // controller receives them unchecked.
-                    bool result= await controller.setLocalGamePath(jsonObj?["info"]?["params"]?["game_id"]?.GetValue<int>(), jsonObj?["info"]?["params"]?["game_path"]?.GetValue<string>(),jsonObj?["info"]?["params"]?["arguments"]?.GetValue<string>());
+                    bool pathSaved= await controller.setLocalGamePath(jsonObj?["info"]?["params"]?["game_id"]?.GetValue<int>(), jsonObj?["info"]?["params"]?["game_path"]?.GetValue<string>(),jsonObj?["info"]?["params"]?["arguments"]?.GetValue<string>());
                     // success=true only means the call completed; the controller's own outcome is
                     // in data.
-                    return JsonSerializer.Serialize(new { success = true, data = result });
+                    return JsonSerializer.Serialize(new { success = true, data = pathSaved });
                 case "setGameDefault":
-                    bool result1 = await controller.SetDefaultGameSource(jsonObj?["info"]?["params"]?["game_id"]?.GetValue<int>(),jsonObj?["info"]?["params"]?["source"]?.GetValue<string>());
-                    return JsonSerializer.Serialize(new { success = true, data = result1 });
+                    bool defaultSourceSet = await controller.SetDefaultGameSource(jsonObj?["info"]?["params"]?["game_id"]?.GetValue<int>(),jsonObj?["info"]?["params"]?["source"]?.GetValue<string>());
+                    return JsonSerializer.Serialize(new { success = true, data = defaultSourceSet });
                 case "gameStart":
-                    bool result2 = await controller.StartGame(jsonObj?["info"]?["params"]?["game_id"]?.GetValue<int>());
-                    return JsonSerializer.Serialize(new { success = true, data = result2 });
+                    bool gameStarted = await controller.StartGame(jsonObj?["info"]?["params"]?["game_id"]?.GetValue<int>());
+                    return JsonSerializer.Serialize(new { success = true, data = gameStarted });
                 case "getGameList":
-                    List<int> list= await controller.GetLocalGameList();
-                    return JsonSerializer.Serialize(new { success = true, data = list });
+                    List<int> gameIds= await controller.GetLocalGameList();
+                    return JsonSerializer.Serialize(new { success = true, data = gameIds });
                 default:
                     return JsonSerializer.Serialize(new { success = false, data = "Unsupported operations" });
             }
@@ -77,11 +77,11 @@ public partial class WebRequestHandler
         try
         {
             //启动屏幕翻转检测，读取屏幕翻转检测记录
-            var edgeFinderin = new EventForwarder( WindowType.ScreenFlip, IntPtr.Zero, null);
+            var eventForwarder = new EventForwarder( WindowType.ScreenFlip, IntPtr.Zero, null);
             // PerformSimpleBoundaryCheck is non-public and reached by reflection; renaming it or
             // changing its return type makes result null and yields the failure reply instead of
             // an exception.
-            var result = typeof(EventForwarder).GetMethod("PerformSimpleBoundaryCheck", BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(edgeFinderin, null) as BoundaryCheckResult;
+            var result = typeof(EventForwarder).GetMethod("PerformSimpleBoundaryCheck", BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(eventForwarder, null) as BoundaryCheckResult;
             if (result == null)
             {
                 return JsonSerializer.Serialize(new { success = false, message = "边界检测失败" });
@@ -248,7 +248,7 @@ public partial class WebRequestHandler
             // recording starts; failure aborts before any controller work.
             if (visibleMonitor != null)
             {
-                if (!visibleMonitor.SetCurrentProcessGetFocus())
+                if (!visibleMonitor.FocusForegroundApplication())
                 {
                     return JsonSerializer.Serialize(new { success = false, message = "foreground process set focus error"});
                 }

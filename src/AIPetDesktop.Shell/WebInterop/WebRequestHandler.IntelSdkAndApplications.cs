@@ -221,9 +221,9 @@ public partial class WebRequestHandler
                     if (monitor == null)
                         return JsonSerializer.Serialize(new { success = false, message = "VisibleApplicationMonitor未初始化" });
 
-                    var list = await monitor.GetActiveAppList();
+                    var activeApps = await monitor.GetActiveAppList();
 
-                    return JsonSerializer.Serialize(new { success = true, data = list });
+                    return JsonSerializer.Serialize(new { success = true, data = activeApps });
                 });
             }
             catch (Exception ex)
@@ -247,10 +247,10 @@ public partial class WebRequestHandler
                     if (monitor == null)
                         return JsonSerializer.Serialize(new { success = false, message = "VisibleApplicationMonitor未初始化" });
 
-                    var data = await monitor.GetAppShareInfo();
+                    var shareInfo = await monitor.GetAppShareInfo();
                     // A null share info gives success=false with data serialized as null, not an
                     // error message.
-                    return JsonSerializer.Serialize(new { success = data != null, data = data });
+                    return JsonSerializer.Serialize(new { success = shareInfo != null, data = shareInfo });
                 });
 
             }

@@ -40,8 +40,8 @@ namespace AIPetDesktop.Shell.WebInterop
             {
                 // Malformed JSON throws here and is returned as a failed reply containing the full
                 // exception text.
-                var modelInfo = JsonNode.Parse(data);
-                var info = modelInfo?["model_info"];
+                var requestNode = JsonNode.Parse(data);
+                var info = requestNode?["model_info"];
                 if (info == null)
                 {
                     return JsonSerializer.Serialize(new { success = false, msg = "模型信息为空" });
@@ -59,7 +59,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     var modelRes = await live2dModelManager.ChangeModel(desktopL2DInfo?["resource_package_url"]?.GetValue<string>() ?? "", desktopL2DInfo?["resource_package_md5"]?.GetValue<string>() ?? "");
                     isSuccess = modelRes.IsSuccess;
                     modelPath = modelRes.modelPath;
-                    msg = modelRes.invalidation;
+                    msg = modelRes.error;
                 }
                 else
                 {
@@ -71,7 +71,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 if (isSuccess)
                 {
                     //模型窗口位置
-                    var changePosition = modelInfo?["change_position"];
+                    var changePosition = requestNode?["change_position"];
                     if (changePosition?.GetValue<string>() == "model-window")
                     {
                         var webInterop = AppContext.ServiceProvider.GetRequiredService<IWebInterop>();
@@ -116,8 +116,8 @@ namespace AIPetDesktop.Shell.WebInterop
                                 var petDisplayMode = modelDisplayType == "live2d" ? "desktop" : "suspended";
                                 // The mode is wrapped in quotes so the parse yields a JSON string
                                 // value rather than failing on a bare word like desktop.
-                                var showModelRes = JsonNode.Parse($"\"{petDisplayMode}\"");
-                                await settingsService.SetSettingInfoByKey("petDisplayMode", showModelRes);
+                                var petDisplayModeNode = JsonNode.Parse($"\"{petDisplayMode}\"");
+                                await settingsService.SetSettingInfoByKey("petDisplayMode", petDisplayModeNode);
                             }
                         }
                         catch (Exception)
@@ -155,7 +155,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 }
 
                 // Reached only when the live2d change failed; data is empty and msg carries the
-                // manager's invalidation text.
+                // manager's error text.
                 return JsonSerializer.Serialize(new { success = isSuccess, data = isSuccess ? modelPath : "", msg = isSuccess ? "" : msg });
             }
             catch (Exception ex)
@@ -269,9 +269,9 @@ namespace AIPetDesktop.Shell.WebInterop
                 var jsonNode = JsonNode.Parse(data);
                 var function = jsonNode?["info"]?["function"]?.GetValue<string>();
 
-                var _gameLibraryExport = AppContext.ServiceProvider?.GetRequiredService<GameLibraryExport>();
+                var gameLibraryExport = AppContext.ServiceProvider?.GetRequiredService<GameLibraryExport>();
 
-                if (_gameLibraryExport == null)
+                if (gameLibraryExport == null)
                 {
                     return JsonSerializer.Serialize(new { success = false, msg = "file system init error" });
                 }
@@ -322,7 +322,7 @@ namespace AIPetDesktop.Shell.WebInterop
                             {
                                 // A cancelled dialog may give null, and it is passed through as
                                 // data with success still true.
-                                object? filePath = _gameLibraryExport.OpenChooseFile();
+                                object? filePath = gameLibraryExport.OpenChooseFile();
 
                                 return JsonSerializer.Serialize(new { success = true, data = filePath });
                             });
@@ -360,9 +360,9 @@ namespace AIPetDesktop.Shell.WebInterop
                         {
                             // The id is a JSON array even for this lookup; only the first element
                             // is used, and an empty array gives 0.
-                            var gameId = JsonSerializer.Deserialize<List<int>>(jsonNode?["info"]?["params"]?["id"] ?? "");
+                            var gameIds = JsonSerializer.Deserialize<List<int>>(jsonNode?["info"]?["params"]?["id"] ?? "");
 
-                            var gameInfo = await GameLibrayContent.GetGameFrontDataById(gameId.FirstOrDefault());
+                            var gameInfo = await GameLibrayContent.GetGameFrontDataById(gameIds.FirstOrDefault());
                             return JsonSerializer.Serialize(new { success = true, data = gameInfo });
                         }
 
@@ -370,8 +370,8 @@ namespace AIPetDesktop.Shell.WebInterop
                         {
                             // The whole id list is passed on, so several games can be removed at
                             // once; success reflects the library's own result.
-                            var gameId = JsonSerializer.Deserialize<List<int>>(jsonNode?["info"]?["params"]?["id"] ?? "");
-                            var isSuccess = await GameLibrayContent.RemoveByIdAsync(gameId);
+                            var gameIds = JsonSerializer.Deserialize<List<int>>(jsonNode?["info"]?["params"]?["id"] ?? "");
+                            var isSuccess = await GameLibrayContent.RemoveByIdAsync(gameIds);
                             return JsonSerializer.Serialize(new { success = isSuccess });
                         }
 

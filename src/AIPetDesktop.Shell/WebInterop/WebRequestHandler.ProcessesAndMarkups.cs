@@ -108,7 +108,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // exception message.
                 Dictionary<string, object?> dict = reportParams.JsonNodeToDictionary();
                 dataReporter.TrackEvent(eventName, dict);
-                _event.GetEvent<DataReportEvent>().Publish((eventName, dict));
+                _eventAggregator.GetEvent<DataReportEvent>().Publish((eventName, dict));
                 return JsonSerializer.Serialize(new { state = true });
 
             }
@@ -218,8 +218,8 @@ namespace AIPetDesktop.Shell.WebInterop
         /// <returns></returns>
         public string OpenPerformanceWindow(string data)
         {
-            // When _event is null, nothing is published but success is still reported.
-            _event?.GetEvent<OpenPerformanceWindowEvent>().Publish();
+            // When _eventAggregator is null, nothing is published but success is still reported.
+            _eventAggregator?.GetEvent<OpenPerformanceWindowEvent>().Publish();
             return JsonSerializer.Serialize(new { state = true });
         }
 

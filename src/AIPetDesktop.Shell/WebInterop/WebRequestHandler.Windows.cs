@@ -59,7 +59,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     // When the user is not logged in, an empty url is published, and the home
                     // window then gets no page path or query string.
                     var url = UserState.IsLogin ? $"home/home?{urlParms}" : "";
-                    _event?.GetEvent<OpenHomeWindowEvent>().Publish(url);
+                    _eventAggregator?.GetEvent<OpenHomeWindowEvent>().Publish(url);
                     return JsonSerializer.Serialize(new Result<bool>(true));
                 }
                 //打开的是合作方活动窗口
@@ -71,26 +71,26 @@ namespace AIPetDesktop.Shell.WebInterop
                 else
                 {
                     //说明正是激活已存在的窗体
-                    var lastWnd = WindowManager.Instance.GetActiveWindow((WindowType)wndType);
+                    var existingWnd = WindowManager.Instance.GetActiveWindow((WindowType)wndType);
                     // An existing window of this type is only brought to front and told about the
                     // new params; it is not recreated, so its current page and state stay as they
                     // are.
-                    if (lastWnd != null)
+                    if (existingWnd != null)
                     {
-                        lastWnd.BringToFront();
+                        existingWnd.BringToFront();
                         var dispatcherService = AppContext.ServiceProvider?.GetRequiredService<IWebInterop>();
                         if (dispatcherService == null)
                             return JsonSerializer.Serialize(new Result<bool>(false, "WebDispatcher is null"));
 
-                        var dic = new Dictionary<string, object>();
-                        dic["action"] = "activeWindow";
-                        dic["params"] = new Dictionary<string, object>
+                        var notification = new Dictionary<string, object>();
+                        notification["action"] = "activeWindow";
+                        notification["params"] = new Dictionary<string, object>
                         {
                             ["windowId"] = wndType,
                             ["params"] = paramsNode
                         };
 
-                        var notifyData = JsonSerializer.Serialize(dic);
+                        var notifyData = JsonSerializer.Serialize(notification);
                         // The page in the already open window learns of the new params only
                         // through this "active_window_event" notification.
                         dispatcherService.Notify(wndType, "active_window_event", notifyData);
@@ -218,7 +218,7 @@ namespace AIPetDesktop.Shell.WebInterop
         /// 请求 {"windowId": 窗口类型, "image": 页面绘制内容的图片，PNG的data URL（data:image/png;base64,...）或base64}；
         /// 图片铺满整个窗口，透明处点击穿透到下层窗口。只用于透明窗口。
         /// </summary>
-        public string UpdateMainWindowBackgroundImage(string data)
+        public string UpdateMainWindowHitTest(string data)
         {
             return InvokeOnRequestWindow(data, (window, req) =>
             {

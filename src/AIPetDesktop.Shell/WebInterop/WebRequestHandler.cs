@@ -39,7 +39,7 @@ namespace AIPetDesktop.Shell.WebInterop
         /// </summary>
         private PetWindowManager _petWindowManager;
 
-        private IEventAggregator _event;
+        private IEventAggregator _eventAggregator;
 
         /// <summary>
         /// These bytes are passed as the DPAPI optional entropy on both save and load. Files
@@ -52,7 +52,7 @@ namespace AIPetDesktop.Shell.WebInterop
         {
             this.logger = logger;
             _petWindowManager = petWindowManager;
-            _event = eventAggregator;
+            _eventAggregator = eventAggregator;
         }
 
         /// <summary>
@@ -128,14 +128,14 @@ namespace AIPetDesktop.Shell.WebInterop
             {
                 var jsonData = JsonNode.Parse(data);
                 var fileName = jsonData?["info"]?["fileName"]?.GetValue<string>();
-                var model = jsonData?["info"]?["value"];
+                var value = jsonData?["info"]?["value"];
                 // Both the name and the value must be present; a missing "info" object or either
                 // field returns "Invalid data" without touching disk.
-                if (model != null && fileName != null)
+                if (value != null && fileName != null)
                 {
                     // The value is stored as its JSON text in UTF-8, which is the form SecureLoad
                     // parses back, so the two methods must keep the same encoding.
-                    var jsonString = model.ToJsonString();
+                    var jsonString = value.ToJsonString();
                     var bytes = Encoding.UTF8.GetBytes(jsonString);
                     // FileMode.Create truncates an existing file, so saving the same fileName
                     // replaces the earlier value rather than merging with it.
@@ -204,8 +204,8 @@ namespace AIPetDesktop.Shell.WebInterop
                     var bytes = SecurityStorage.DecryptDataFromStream(Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser, fileStream);
                     // The decrypted bytes are parsed back into JSON so the page receives the
                     // stored value as a structured object, not as an escaped string.
-                    var data1 = JsonNode.Parse(Encoding.UTF8.GetString(bytes));
-                    return JsonSerializer.Serialize(new { success =true, data = data1 });
+                    var storedValue = JsonNode.Parse(Encoding.UTF8.GetString(bytes));
+                    return JsonSerializer.Serialize(new { success =true, data = storedValue });
                 }
 
             }
@@ -294,7 +294,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     // These are WPF device-independent units from Left/Top/Width/Height. They are
                     // not converted to the physical pixels that GetScreenInfo returns, so the two
                     // results may differ in scale on high-DPI screens.
-                    var screenInfo = new
+                    var windowBounds = new
                     {
                         Width = window.Width,
                         Height = window.Height,
@@ -304,7 +304,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     return JsonSerializer.Serialize(new
                     {
                         success = true,
-                        data = screenInfo,
+                        data = windowBounds,
                     });
                 }
                 return JsonSerializer.Serialize(new
@@ -414,13 +414,13 @@ namespace AIPetDesktop.Shell.WebInterop
                     message = "url is null",
                 });
             }
-            if (window is ActivityCenterWindow secondWindow)
+            if (window is ActivityCenterWindow activityWindow)
             {
                 // Setting Source on an existing window navigates it to the new url instead of
                 // opening a second activity window.
-                secondWindow.Source = url;
+                activityWindow.Source = url;
 
-                WindowUtility.BringToFront(secondWindow);
+                WindowUtility.BringToFront(activityWindow);
             }
             else
             {
@@ -637,7 +637,7 @@ namespace AIPetDesktop.Shell.WebInterop
         {
             try
             {
-                var isSuspendedBall = _petWindowManager.GetCurrentMode();
+                var isSuspendedBall = _petWindowManager.IsSuspendedBallMode();
 
                 var modeName = _petWindowManager.GetCurrentModeName();
                 return JsonSerializer.Serialize(new
@@ -674,7 +674,7 @@ namespace AIPetDesktop.Shell.WebInterop
                 // which case applies.
                 var isVisible = petWindow?.Visibility == Visibility.Visible;
                 // A null manager is reported as desktop mode rather than as an error.
-                var isSuspendedBallMode = _petWindowManager?.GetCurrentMode() ?? false;
+                var isSuspendedBallMode = _petWindowManager?.IsSuspendedBallMode() ?? false;
 
                 return JsonSerializer.Serialize(new
                 {

@@ -59,14 +59,14 @@ namespace AIPetDesktop.Shell.WebInterop
                 return;
 
             //订阅配置修改事件
-            service.GetEvent<SettingChanedEvent>().Subscribe(SubscribeSettingChangedEvent);
+            service.GetEvent<SettingChanedEvent>().Subscribe(OnSettingChanged);
         }
 
         /// <summary>
         /// Passes every settings change to all web windows as a "setting_change_event" payload; a
         /// null key or value is sent as an empty string.
         /// </summary>
-        private void SubscribeSettingChangedEvent(TaggedKeyValueEntry data)
+        private void OnSettingChanged(TaggedKeyValueEntry data)
         {
             var messagePayload = new MessagePayload
             {
@@ -246,7 +246,7 @@ namespace AIPetDesktop.Shell.WebInterop
                     rtn = handler.OnInputFocusChanged(data);
                     break;
                 case "updateMainWindowHitTest":
-                    rtn = handler.UpdateMainWindowBackgroundImage(data);
+                    rtn = handler.UpdateMainWindowHitTest(data);
                     break;
                 case "dataReport":
                     rtn = handler.DataReport(data);

@@ -47,7 +47,7 @@ namespace AIPetDesktop.Shell.WindowManagement
         }
 
         /// <summary>True in suspended-ball mode.</summary>
-        public bool GetCurrentMode()
+        public bool IsSuspendedBallMode()
         {
             return _isSuspendedBallMode ?? (_settingsService.SettingInfo?.PetDisplayMode == SuspendedModeName);
         }
@@ -55,7 +55,7 @@ namespace AIPetDesktop.Shell.WindowManagement
         /// <summary>"suspended" or "desktop", the values of the petDisplayMode setting.</summary>
         public string GetCurrentModeName()
         {
-            return GetCurrentMode() ? SuspendedModeName : DesktopModeName;
+            return IsSuspendedBallMode() ? SuspendedModeName : DesktopModeName;
         }
 
         /// <summary>The open pet window (Live2D host), or null.</summary>
@@ -94,7 +94,7 @@ namespace AIPetDesktop.Shell.WindowManagement
         /// </summary>
         public bool SetSuspendedBallMode(bool suspended)
         {
-            if (GetCurrentMode() == suspended)
+            if (IsSuspendedBallMode() == suspended)
             {
                 return false;
             }
@@ -121,7 +121,7 @@ namespace AIPetDesktop.Shell.WindowManagement
         /// </summary>
         public void ApplyCurrentMode(Window window)
         {
-            _isSuspendedBallMode = GetCurrentMode();
+            _isSuspendedBallMode = IsSuspendedBallMode();
             ApplyLayout(window);
         }
 
@@ -132,7 +132,7 @@ namespace AIPetDesktop.Shell.WindowManagement
         /// </summary>
         private void ApplyLayout(Window window)
         {
-            var suspended = GetCurrentMode();
+            var suspended = IsSuspendedBallMode();
             double width = SuspendedBallSize;
             double height = SuspendedBallSize;
             if (!suspended)

@@ -37,9 +37,9 @@ namespace AIPetDesktop.Domain.Modules.Live2d
         /// Downloads the model package (a zip) from the url, checks it against the MD5, unpacks it
         /// under the web folder and gives the path of its model file (*.model3.json). A package
         /// already unpacked with that MD5 is used without downloading. On failure IsSuccess is
-        /// false and invalidation tells why.
+        /// false and error tells why.
         /// </summary>
-        public async Task<(bool IsSuccess, string modelPath, string invalidation)> ChangeModel(string url, string md5)
+        public async Task<(bool IsSuccess, string modelPath, string error)> ChangeModel(string url, string md5)
         {
             if (string.IsNullOrWhiteSpace(url))
             {
